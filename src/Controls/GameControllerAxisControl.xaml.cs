@@ -1,0 +1,96 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+
+namespace AC.Launcher.Controls
+{
+    /// <summary>
+    /// Interaction logic for GameControllerAxisControl.xaml
+    /// </summary>
+    public partial class GameControllerAxisControl : ControllerObjectControl
+    {
+        private bool _indicating = false;
+        /// <summary>
+        /// The starting margin equals the offset Move computes for a value of 32768, so the marker
+        /// starts where that value would put it.
+        /// </summary>
+        public GameControllerAxisControl(string axisnumber)
+        {
+            this.InitializeComponent();
+            Marker.Margin = new Thickness(88.00134279392789, 0, 0, 0);
+            AxisNumber.Content = axisnumber;
+            ControlType = AC.Launcher.Utility.DeviceObjectType.Axis;
+        }
+        public void Move(int newvalue)
+        {
+            Storyboard moveStory = new Storyboard();
+            System.Windows.Media.Animation.ColorAnimation GutterHighlight = new System.Windows.Media.Animation.ColorAnimation();
+
+            // An unchanged value raises no event and only fades the gutter to ACRed, and only if
+            // it is not already that color.
+            if (CurrentValue == newvalue)
+            {
+                // The cast relies on Gutter.Background being a SolidColorBrush, as the XAML sets
+                // it.
+                if (((System.Windows.Media.SolidColorBrush)Gutter.Background).Color != this.ACRed)
+                {
+                    GutterHighlight.To = this.ACRed;
+                    GutterHighlight.Duration = TimeSpan.FromSeconds(0.25);
+
+                    Storyboard.SetTarget(GutterHighlight, Gutter);
+                    Storyboard.SetTargetProperty(GutterHighlight, new PropertyPath("Background.Color"));
+                    moveStory.Children.Add(GutterHighlight);
+                    moveStory.Begin();
+                }
+            }
+            else
+            {
+                if (CurrentValue != newvalue)
+                {
+                    // Raised before CurrentValue is updated, so OldValue carries the previous
+                    // reading.
+                    OnValueChanged(new ControllerEventArgs() { NewValue = newvalue, OldValue = CurrentValue, ObjectType = Utility.DeviceObjectType.Axis, ObjectName = this.Name, DeviceObjectIndex = this.Index });
+                    GutterHighlight.To = Color.FromArgb(255, 255, 128, 0);
+                    GutterHighlight.Duration = TimeSpan.FromSeconds(0.5);
+                    CurrentValue = newvalue;
+                }
+                Storyboard.SetTarget(GutterHighlight, Gutter);
+                Storyboard.SetTargetProperty(GutterHighlight, new PropertyPath("Background.Color"));
+
+                System.Windows.Media.Animation.ThicknessAnimation markMoveAnimation = new System.Windows.Media.Animation.ThicknessAnimation();
+                // The margin grows linearly with the value: 32768 gives about 88.0 and 65535 about
+                // 176.0.
+                markMoveAnimation.To = new Thickness(((double)newvalue * 0.0026855878538186), 0, 0, 0);
+                markMoveAnimation.BeginTime = TimeSpan.FromSeconds(0.0);
+                markMoveAnimation.Duration = TimeSpan.FromSeconds(0.05);
+                Storyboard.SetTarget(markMoveAnimation, Marker);
+                Storyboard.SetTargetProperty(markMoveAnimation, new PropertyPath(FrameworkElement.MarginProperty));
+
+                moveStory.Children.Add(markMoveAnimation);
+                moveStory.Children.Add(GutterHighlight);
+                moveStory.Begin();
+            }
+        }
+        /// <summary>
+        /// _indicating makes repeated calls with the same state start no new border animation.
+        /// </summary>
+        public override void Indicate(bool active)
+        {
+            if (_indicating != active)
+            {
+                Storyboard moveStory = new Storyboard();
+                System.Windows.Media.Animation.ColorAnimation GutterHighlight = new System.Windows.Media.Animation.ColorAnimation();
+                GutterHighlight.To = active ? Colors.White : Colors.Transparent;
+                GutterHighlight.Duration = TimeSpan.FromSeconds(0.25);
+
+                Storyboard.SetTarget(GutterHighlight, Gutter);
+                Storyboard.SetTargetProperty(GutterHighlight, new PropertyPath("BorderBrush.Color"));
+                moveStory.Children.Add(GutterHighlight);
+                moveStory.Begin();
+                _indicating = active;
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using AC.Helpers;
+
+namespace AC.Launcher
+{
+    /// <summary>
+    /// Kinds of launcher edition; members take implicit values from zero.
+    /// </summary>
+    internal enum LauncherVersion
+    {
+        Normal,
+        TechPreview,
+        Alnotro,
+        Beta
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+
+namespace Microsoft.Shell
+{
+    /// <summary>
+    /// Returns whether another instance's command-line arguments were handled.
+    /// </summary>
+    public interface ISingleInstanceApp
+    {
+        Boolean SignalExternalCommandLineArgs(IList<String> args);
+    }
+}
