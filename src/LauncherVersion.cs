@@ -1,5 +1,3 @@
-using AC.Helpers;
-
 namespace AC.Launcher
 {
     /// <summary>

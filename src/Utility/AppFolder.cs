@@ -139,7 +139,7 @@ namespace AC.Launcher.Utility
             {
                 string name = Path.GetFileName(folder);
                 string dest = Path.Combine(destFolder, name);
-                MirrorFolder(folder, dest, delete);
+                MirrorFolder(folder, dest, delete, overwrite);
             }
         }
     }
