@@ -2,7 +2,6 @@ using System.Collections.Specialized;
 using System.Windows.Interop;
 using AC.Launcher;
 using AC.Launcher.Utility;
-using Microsoft.DirectX.DirectInput;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,8 +19,6 @@ using System.Windows.Documents;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Xml.Serialization;
-using Alchemy;
-using Alchemy.Classes;
 using Application = System.Windows.Forms.Application;
 using Convert = System.Convert;
 using IniFile = AC.Launcher.Utility.IniFile;
@@ -48,7 +45,7 @@ namespace AC.Launcher
                     _handlers = new Dictionary<string, Func<string, NameValueCollection, ACRequestData>> {
                         { "exit", Exit },
                         { "home", Home },
-                        { "listcars", ListCars },
+                        { "listcars", ListCarsFull },
                         { "listtracks", ListTracks },
                         { "savecombo", SaveCombo },
                         { "start", StartGame },
@@ -90,7 +87,7 @@ namespace AC.Launcher
 
         private ACRequestData InitJSLibs(string Path, NameValueCollection Parameters)
         {
-            MemoryStream responseStream = new MemoryStream(Encoding.UTF8.GetBytes(Properties.Resources.jquery));
+            MemoryStream responseStream = new MemoryStream(Encoding.UTF8.GetBytes(Resources.JS.jquery));
             ACRequestData requestData = new ACRequestData(true, "application/javascript", (Stream)responseStream);
             return requestData;
         }
@@ -169,7 +166,7 @@ namespace AC.Launcher
             try
             {
                 if(File.Exists(AppFolder.UserConfigDir + "video.ini")) 	ZipFile.AddFileToZip(filename, AppFolder.UserConfigDir + "video.ini");
-                if(File.Exists(AppFolder.UserConfigDir + "log.txt"))		ZipFile.AddFileToZip(filename, AppFolder.UserLogsDir + "log.txt");
+                if(File.Exists(AppFolder.UserLogsDir + "log.txt"))		ZipFile.AddFileToZip(filename, AppFolder.UserLogsDir + "log.txt");
 	        }
 			catch (Exception e) 
 			{
@@ -205,9 +202,9 @@ namespace AC.Launcher
 			    }
 
                 if (File.Exists(AppFolder.UserConfigDir + "video.ini")) ZipFile.AddFileToZip(filename, AppFolder.UserConfigDir + "video.ini");
-                if (File.Exists(AppFolder.UserConfigDir + "log.txt")) ZipFile.AddFileToZip(filename, AppFolder.UserLogsDir + "log.txt");
+                if (File.Exists(AppFolder.UserLogsDir + "log.txt")) ZipFile.AddFileToZip(filename, AppFolder.UserLogsDir + "log.txt");
                 if (File.Exists(AppFolder.UserOutDir + "tp_bench.ini")) ZipFile.AddFileToZip(filename, AppFolder.UserOutDir + "tp_bench.ini");
-                if (File.Exists(AppFolder.UserConfigDir + "errors.txt")) ZipFile.AddFileToZip(filename, AppFolder.UserLogsDir + "errors.txt");
+                if (File.Exists(AppFolder.UserLogsDir + "errors.txt")) ZipFile.AddFileToZip(filename, AppFolder.UserLogsDir + "errors.txt");
 
             }
 			catch 
