@@ -127,7 +127,7 @@ namespace AC.Launcher.Servers
                 var Handler = new ACRequestHandler();
                 var functions = Handler.Handlers;
 
-                var data = functions["js"]("", new NameValueCollection());
+                var data = functions["initjslibs"]("", new NameValueCollection());
 
                 e.Response.Connection.Type = ConnectionType.Close; // Can't work out how to disable the 'Connection: keep-alive' header, so we'll force it to close...
 

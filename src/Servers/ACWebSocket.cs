@@ -20,7 +20,7 @@ namespace AC.Launcher.Servers
 
         static int _port = 8090;
 
-        static ACWebSocket() {
+        public ACWebSocket() {
             try
             {
                 Trace.WriteLine("ACWebSocket, starting new instance");
