@@ -983,6 +983,7 @@ namespace AC.Launcher
             ini.IniWriteValue("SHOWROOM", "SKIN", Parameters["skin"]);
             Process acs = new Process { StartInfo = { FileName = AppFolder.AppPath + "\\acShowroom.exe" } };
             acs.Start();
+            ACShowroom.ShowroomProcess = acs;
 
             return new ACRequestData(false);
         }
