@@ -44,6 +44,19 @@ namespace AC.Launcher
             DispatcherUnhandledException += App_DispatcherUnhandledException;
         }
 
+        /// <summary>
+        /// The launcher's own (main) process: the browser, the Steam connection and its callback
+        /// timer.
+        /// </summary>
+        public App(string[] args) : this()
+        {
+            MainProcess = true;
+            initCef(args);
+            SteamInit = SteamAPI.Init();
+            SteamTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+            SteamTimer.Tick += OnSteamTimerTick;
+        }
+
         void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
             e.Handled = false;
@@ -91,6 +104,15 @@ namespace AC.Launcher
         public string ProcessType { get => _processType; set => _processType = value; }
         protected override void OnExit(ExitEventArgs e)
         {
+            foreach (Window window in Windows)
+            {
+                window.Close();
+            }
+            if (ACShowroom.ShowroomProcess != null)
+            {
+                ACShowroom.ShowroomProcess.Close();
+                ACShowroom.ShowroomProcess = null;
+            }
             if (MainProcess)
             {
                 if (!SingleProcess)
@@ -118,9 +140,9 @@ namespace AC.Launcher
                 // clean up listeners
                 Trace.Listeners.Clear();
             }
-            if (! SingleProcess) Startup.KillProcesses(true);
+            if (! SingleProcess) AC.Launcher.Startup.KillProcesses(true);
             base.OnExit(e);
-            Startup.KillProcesses(true);
+            AC.Launcher.Startup.KillProcesses(true);
         }
 
         private int initCef(string[] args)
@@ -167,6 +189,21 @@ namespace AC.Launcher
 
 
     
+    /// <summary>
+    /// A browser subprocess ("--type=" among the arguments): CEF runs it, and its exit code ends
+    /// Main.
+    /// </summary>
+    internal sealed class AppCef
+    {
+        public readonly int ExitCode;
+
+        public AppCef(string[] args)
+        {
+            CefRuntime.Load();
+            ExitCode = CefRuntime.ExecuteProcess(new CefMainArgs(args), new BrowserApp(args), IntPtr.Zero);
+        }
+    }
+
     internal sealed class BrowserApp : CefApp
     {
         private CefRenderProcessHandler _renderProcessHandler = new Xilium.CefGlue.WindowsForms.CefWebRenderProcessHandler();

@@ -95,6 +95,7 @@ namespace AC.Launcher {
             });
 
             App.Language = _launcherIni.IniReadValue("WINDOW", "LANGUAGE");
+            ((App)System.Windows.Application.Current).LangDict = new LanguageDictionary();
             Trace.WriteLine("Create main window");
             Software = softwaremode;
 
@@ -478,6 +479,21 @@ namespace AC.Launcher {
                         }
                     }
                 }
+                if (e.FunctionName == "setvolume")
+                {
+                    Soundplayer.Volume = getvolumeUI();
+                }
+                if (e.FunctionName == "playsound")
+                {
+                    if (e.Parameters != null)
+                    {
+                        if ((object)e.Parameters["sound"] != null)
+                        {
+                            var sound = e.Parameters["sound"];
+                            Playsound(sound);
+                        }
+                    }
+                }
                 if (e.FunctionName == "controlsinit")
                 {
                     TheControllerSetup.Visibility = Visibility.Visible;
@@ -758,6 +774,7 @@ namespace AC.Launcher {
                 Trace.WriteLine("Could not dispose browser control");
                 Trace.WriteLine(ex.Message);
             }
+            CloseShowRoom();
             try
             {
                 TheControllerSetup.Dispose();

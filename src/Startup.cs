@@ -514,7 +514,8 @@ namespace AC.Launcher
                 // GO HOME!
             }
 
-            if (processType == "renderer") App.RendererPID = Process.GetCurrentProcess().Id;
+            if (processType == "_renderer") App.RendererPID = Process.GetCurrentProcess().Id;
+            if (appCef != null) return appCef.ExitCode;
 
             app.ShutdownMode = ShutdownMode.OnMainWindowClose;
 

@@ -424,6 +424,20 @@ namespace AC.Launcher.Controls
         }
 
         /// <summary>
+        /// Stops polling and releases every device, as the window closes.
+        /// </summary>
+        public void Dispose()
+        {
+            StopPolling();
+            foreach (var device in _devices)
+            {
+                device.Unacquire();
+                device.Dispose();
+            }
+            _devices.Clear();
+        }
+
+        /// <summary>
         /// "NONE" is a marker meaning the value is derived from the assigned control (axis order
         /// for axes, index otherwise). A wizard entry that was not assigned is written as -1.
         /// </summary>

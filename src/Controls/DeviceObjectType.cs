@@ -31,5 +31,9 @@ namespace AC.Launcher.Controls
         // Summary:
         //     Any type.
         Any = 50,
+        //
+        // Summary:
+        //     A button of an Xbox controller, read without a device object.
+        XboxButton = 64,
     }
 }

@@ -21,7 +21,7 @@ namespace AC.Launcher.Controls
             this.InitializeComponent();
             Marker.Margin = new Thickness(88.00134279392789, 0, 0, 0);
             AxisNumber.Content = axisnumber;
-            ControlType = AC.Launcher.Utility.DeviceObjectType.Axis;
+            ControlType = AC.Launcher.Controls.DeviceObjectType.Axis;
         }
         public void Move(int newvalue)
         {
@@ -51,7 +51,7 @@ namespace AC.Launcher.Controls
                 {
                     // Raised before CurrentValue is updated, so OldValue carries the previous
                     // reading.
-                    OnValueChanged(new ControllerEventArgs() { NewValue = newvalue, OldValue = CurrentValue, ObjectType = Utility.DeviceObjectType.Axis, ObjectName = this.Name, DeviceObjectIndex = this.Index });
+                    OnValueChanged(new ControllerEventArgs() { NewValue = newvalue, OldValue = CurrentValue, ObjectType = DeviceObjectType.Axis, ObjectName = this.Name, DeviceObjectIndex = this.Index });
                     GutterHighlight.To = Color.FromArgb(255, 255, 128, 0);
                     GutterHighlight.Duration = TimeSpan.FromSeconds(0.5);
                     CurrentValue = newvalue;

@@ -14,7 +14,7 @@ namespace AC.Launcher.Controls
         public GameControllerButtonControl()
         {
             this.InitializeComponent();
-            ControlType = AC.Launcher.Utility.DeviceObjectType.Button;
+            ControlType = AC.Launcher.Controls.DeviceObjectType.Button;
         }
         public GameControllerButtonControl(string label)
         {
@@ -73,7 +73,7 @@ namespace AC.Launcher.Controls
 
             // Raised before CurrentValue is assigned, so handlers still see the previous value
             // there too.
-            OnValueChanged(new ControllerEventArgs() { OldValue = CurrentValue, NewValue = pressed, ObjectType = Utility.DeviceObjectType.Button, ObjectName = this.Name, DeviceObjectIndex = this.Index });
+            OnValueChanged(new ControllerEventArgs() { OldValue = CurrentValue, NewValue = pressed, ObjectType = DeviceObjectType.Button, ObjectName = this.Name, DeviceObjectIndex = this.Index });
             this.CurrentValue = pressed;
         }
 

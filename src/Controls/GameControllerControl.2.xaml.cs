@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using Microsoft.DirectX.DirectInput;
-using AC.Launcher.Annotations;
 
 namespace AC.Launcher.Controls {
     /// <summary>

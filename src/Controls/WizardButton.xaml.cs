@@ -4,7 +4,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using AC.Launcher.Utility;
 
-namespace AC.Launcher {
+namespace AC.Launcher.Controls {
     /// <summary>
     /// Interaction logic for WizardButton.xaml
     /// </summary>
