@@ -194,6 +194,7 @@ namespace AC.Launcher.Tests
         {
             Ac("ac://showroom?car=ks_car&skin=blue");
             Assert.Contains("SHOWROOM CAR=ks_car SKIN=blue", _install.WaitForLog("SHOWROOM"));
+            Assert.NotNull(ACShowroom.ShowroomProcess);
             Ac("ac://calibrate/");
             Assert.Contains("CALIBRATION", _install.WaitForLog("CALIBRATION"));
         }
