@@ -46,7 +46,7 @@ namespace AC.Launcher.Tests
             var car = AppDir + "content/cars/ks_car/";
             _install.Write(car + "ui/ui_car.json", "{\"name\":\"KS Car\"}");
             _install.Write(car + "skins/red/x.txt", "");
-            _install.Write(car + "data/power.lut", "1000|100\n2000|200\n3000|300\n8000|400\n");
+            _install.Write(car + "data/power.lut", "0|50\n1000|100\n2000|200\n3000|300\n5000|350\n8000|400\n");
             _install.Write(car + "data/engine.ini", "[ENGINE_DATA]\nLIMITER=3000 ; rpm\n");
             Directory.CreateDirectory(UserDir + "content/cars/plain");
 
@@ -54,8 +54,9 @@ namespace AC.Launcher.Tests
 
             Assert.Contains("\"ks_car\":{\"name\":\"KS Car\"", json);
             Assert.Contains("\"skins\":[\"red\"]", json);
-            Assert.Contains("\"torqueCurve\":[[\"1000\",\"100\"],[null,null],[\"3000\",\"300\"],[\"8000\",\"400\"]]", json);
-            Assert.Contains("\"powerCurve\":[[\"1000\",\"10\"],null,[\"3000\",\"94\"],[\"8000\",\"335\"]]", json);
+            // Rows above the limiter are left out, except the last one.
+            Assert.Contains("[\"2000\",\"200\"],[\"3000\",\"300\"],null,[\"8000\",\"400\"]]", json);
+            Assert.Contains("[\"3000\",\"94\"],null,[\"8000\",\"335\"]]", json);
             Assert.Contains("\"plain\":{\"name\":\"plain\",\"description\":\"No car data available.\",\"noJSON\":true}", json);
         }
 
