@@ -58,7 +58,8 @@ namespace AC.Launcher.Utility
             foreach (var line in ReadLines())
             {
                 string key, value;
-                if (SectionOf(line) != null) current = SectionOf(line);
+                var found = SectionOf(line);
+                if (found != null) current = found;
                 else if (Same(current, section) && IsKeyLine(line, out key, out value))
                     pairs.Add(new KeyValuePair<string, string>(key, value));
             }

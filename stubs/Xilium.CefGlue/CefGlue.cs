@@ -183,10 +183,11 @@ namespace Xilium.CefGlue
         {
             body = null;
             CefSchemeHandlerFactory factory;
-            if (!Factories.TryGetValue(new Uri(url).Scheme, out factory)) return null;
+            var scheme = new Uri(url).Scheme;
+            if (!Factories.TryGetValue(scheme, out factory)) return null;
             var request = new CefRequest { Url = url, Method = method ?? "GET" };
             if (postBody != null) request.PostData = new CefPostData(Encoding.UTF8.GetBytes(postBody));
-            var handler = factory.Create(null, null, new Uri(url).Scheme, request);
+            var handler = factory.Create(null, null, scheme, request);
             if (handler == null) return null;
             using (handler)
             {

@@ -37,7 +37,7 @@ namespace AC.Launcher.Tests
             _install.Dispose();
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

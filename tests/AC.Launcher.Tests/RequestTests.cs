@@ -163,11 +163,7 @@ namespace AC.Launcher.Tests
             Assert.Equal("False", Ac("ac://checklicense/"));
 
             var proxy = WebRequest.DefaultWebProxy;
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            var port = ((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
-            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", RemoteTests.FreePort());
             try
             {
                 Assert.Equal("networkerror", Ac("ac://requestlicense?paycode=1234"));
