@@ -45,12 +45,14 @@ namespace AC.Launcher
         }
 
         /// <summary>
-        /// The launcher's own (main) process: the browser, the Steam connection and its callback
-        /// timer.
+        /// The launcher's own (main) process: the language dictionary (made before the window reads
+        /// the saved language, so an empty one stays empty), the browser, the Steam connection and
+        /// its callback timer.
         /// </summary>
         public App(string[] args) : this()
         {
             MainProcess = true;
+            LangDict = new LanguageDictionary();
             initCef(args);
             SteamInit = SteamAPI.Init();
             SteamTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };

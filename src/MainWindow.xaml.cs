@@ -95,7 +95,6 @@ namespace AC.Launcher {
             });
 
             App.Language = _launcherIni.IniReadValue("WINDOW", "LANGUAGE");
-            ((App)System.Windows.Application.Current).LangDict = new LanguageDictionary();
             Trace.WriteLine("Create main window");
             Software = softwaremode;
 

@@ -9,6 +9,7 @@ namespace SHDocVw
 	/// Redeclares ExecWB with `new` so the call goes through this interface's dispatch ID.
 	/// </summary>
 	[ComImport, Guid("D30C1661-CDAF-11d0-8A3E-00C04FC9E26E"), DefaultMember("Name"), TypeIdentifier]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 	public interface IWebBrowser2 : IWebBrowserApp, IWebBrowser
 	{
 		/// <summary>

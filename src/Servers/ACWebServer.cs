@@ -135,7 +135,7 @@ namespace AC.Launcher.Servers
                 data.stream.CopyTo(stream);
                 var bytes = stream.ToArray();
             
-                e.Response.Status = HttpStatusCode.Found;
+                e.Response.Status = HttpStatusCode.OK;
                 e.Response.ContentType = new ContentTypeHeader("application/javascript");
                 e.Response.Body.Write(bytes, 0, bytes.Length);
             }

@@ -10,7 +10,7 @@ namespace AC.Launcher.Utility
     /// <summary>
     /// Reads and writes an ini file in managed code. Every call reads the file anew, so several
     /// instances on one path see each other's writes. Section and key names are matched without
-    /// regard to case; numbers are read and written with a dot.
+    /// regard to case or surrounding spaces; numbers are read and written with a dot.
     /// </summary>
     public class IniFile
     {
@@ -45,7 +45,7 @@ namespace AC.Launcher.Utility
 
         private static bool Same(string a, string b)
         {
-            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -99,6 +99,8 @@ namespace AC.Launcher.Utility
         /// </summary>
         public void IniWriteValue(string section, string key, string value)
         {
+            section = section.Trim();
+            key = key.Trim();
             var lines = ReadLines();
             var entry = key + "=" + value;
             int sectionLine = -1, lastKeyLine = -1;

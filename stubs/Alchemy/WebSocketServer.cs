@@ -73,6 +73,8 @@ namespace Alchemy
             {
                 _context = new UserContext(Context.UserEndPoint, text =>
                 {
+                    // A client that has left gets nothing.
+                    if (State != WebSocketState.Open) return;
                     Send(text);
                     Owner.OnSend?.Invoke(_context);
                 });

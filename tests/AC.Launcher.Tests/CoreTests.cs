@@ -17,13 +17,15 @@ namespace AC.Launcher.Tests
                 ini.IniWriteValue("THEME", "name", "dark");
                 ini.IniWriteValue("theme", "NAME", "light");
                 ini.IniWriteValue("WINDOW", "SCALE", 1.5);
+                ini.IniWriteValue("WINDOW ", "SCALE ", 2.5);
 
                 var read = new IniFile(t.Path + "new/launcher.ini");
                 Assert.Equal("light", read.IniReadValue("Theme", "Name"));
-                Assert.Equal(1.5, read.IniReadDouble("window", "scale"));
+                Assert.Equal(2.5, read.IniReadDouble("window", "scale"));
                 Assert.True(read.IniAssertValue("THEME", "NAME", "light"));
                 Assert.Equal(new[] { "THEME", "WINDOW" }, read.GetCategories());
                 Assert.Equal(new[] { "NAME" }, read.GetKeys("theme"));
+                Assert.Equal(new[] { "SCALE" }, read.GetKeys("WINDOW"));
                 Assert.Equal("", read.IniReadValue("THEME", "missing"));
                 Assert.Equal("", read.IniReadValue("NOSECTION", "name"));
             }

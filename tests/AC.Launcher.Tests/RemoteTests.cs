@@ -85,6 +85,7 @@ namespace AC.Launcher.Tests
             Assert.Contains("\"ks_car\":{\"name\":\"KS Car\"", Get(port, "/listcars"));
             Assert.Contains("\"monza\":{\"name\":\"Monza\"", Get(port, "/listtracks"));
             var scripts = Get(port, "/getscripts");
+            Assert.StartsWith("HTTP/1.1 200", scripts);
             Assert.Contains("Content-Type: application/javascript", scripts);
             Assert.Contains("jQuery JavaScript Library v1.9.1", scripts);
         }
@@ -138,9 +139,12 @@ namespace AC.Launcher.Tests
         }
 
         [Fact]
-        public void WebSocketCommandsReachTheSimulatorAndTheOtherClients()
+        public void WebSocketCommandsReachTheSimulatorAndTheOtherClientsAfterSomeHaveLeft()
         {
             RemoteOn(FreePort());
+            for (var i = 0; i < 5; i++)
+                using (var left = Connect(new List<string>()))
+                    left.Close();
             var fromA = new List<string>();
             var fromB = new List<string>();
             using (var sim = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9666)))
