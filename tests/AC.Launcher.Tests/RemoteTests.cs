@@ -133,6 +133,12 @@ namespace AC.Launcher.Tests
             return ws;
         }
 
+        /// <summary>The clients the relay knows of.</summary>
+        private class Known : ACWebSocket
+        {
+            internal static int Count { get { return contexts.Count; } }
+        }
+
         private static void Wait(Func<bool> done)
         {
             for (var i = 0; i < 200 && !done(); i++) Thread.Sleep(25);
@@ -142,15 +148,19 @@ namespace AC.Launcher.Tests
         public void WebSocketCommandsReachTheSimulatorAndTheOtherClientsAfterSomeHaveLeft()
         {
             RemoteOn(FreePort());
-            for (var i = 0; i < 5; i++)
-                using (var left = Connect(new List<string>()))
-                    left.Close();
+            var known = Known.Count;
+            var left = new List<WebSocket>();
+            for (var i = 0; i < 20; i++)
+                left.Add(Connect(new List<string>()));
+            Wait(() => Known.Count == known + 20);
+            left.ForEach(ws => ws.Close());
             var fromA = new List<string>();
             var fromB = new List<string>();
             using (var sim = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9666)))
             using (var a = Connect(fromA))
             using (var b = Connect(fromB))
             {
+                Wait(() => Known.Count == known + 22);
                 sim.Client.ReceiveTimeout = 5000;
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 var codes = new Dictionary<string, int> { { "escape", 66 }, { "camera", 67 }, { "reset", 68 }, { "start", 69 } };
