@@ -144,7 +144,7 @@ namespace AC.Launcher
             string lapTime = Parameters["time"];
             IniFile lb = new IniFile(filePath);
             List<string> categories = lb.GetCategories();
-            string lastCatId = categories[(categories.Count - 1)].Replace("LAP_", "");
+            string lastCatId = categories.Count > 0 ? categories[(categories.Count - 1)].Replace("LAP_", "") : "";
             int catId = 0;
             int.TryParse(lastCatId, out catId);
             catId++; // new id
@@ -384,7 +384,10 @@ namespace AC.Launcher
         {
             string file = urlPath.Replace("/", "\\");
 
-            string sourcefile = ((Parameters["root"] == "true") ? AppFolder.AppPath : AppFolder.UserDataPath) + file;
+            string sourcedir = (Parameters["root"] == "true") ? AppFolder.AppPath : AppFolder.UserDataPath;
+            string sourcefile = sourcedir + file;
+            if (!IsInsideFolder(sourcedir, sourcefile))
+                throw new UnauthorizedAccessException();
 
             var readAsArray = Parameters["asarray"] == "true";
 
@@ -557,7 +560,7 @@ namespace AC.Launcher
                 string uiFile = path + "\\ui\\ui_car.json";
                 if (File.Exists(uiFile))
                 {
-                    string json = new StreamReader(uiFile).ReadToEnd();
+                    string json = File.ReadAllText(uiFile);
                     carobj = serializer.Deserialize<Dictionary<string, dynamic>>(json);
                     carobj.Add("path", path.Replace("\\", "/"));
                     carobj.Add("id", name.ToLower());
@@ -605,7 +608,7 @@ namespace AC.Launcher
                 string uiFile = path + "\\ui\\ui_car.json";
                 if (File.Exists(uiFile))
                 {
-                    string json = new StreamReader(uiFile).ReadToEnd();
+                    string json = File.ReadAllText(uiFile);
                     carobj = serializer.Deserialize<Dictionary<string, dynamic>>(json);
                     carobj.Add("path", path.Replace("\\", "/"));
                     carobj.Add("id", name.ToLower());
@@ -636,7 +639,7 @@ namespace AC.Launcher
                     limit = Regex.Replace(limit, @"[^\d]", string.Empty, RegexOptions.Multiline).TrimEnd();
                     int limiter = System.Convert.ToInt32(limit);
 
-                    string csharpsucks = new StreamReader(torquecurve).ReadToEnd();
+                    string csharpsucks = File.ReadAllText(torquecurve);
                     csharpsucks = Regex.Replace(csharpsucks, @"^\s*$\n", string.Empty, RegexOptions.Multiline).TrimEnd();
                     string[] tqdata = csharpsucks.Split('\n');
                     string[][] tqdataNice = new string[tqdata.Length][];
@@ -712,7 +715,7 @@ namespace AC.Launcher
                 var uifile = path + "\\ui\\ui_track.json";
                 if (File.Exists(uifile))
                 {
-                    var json = new StreamReader(uifile).ReadToEnd();
+                    var json = File.ReadAllText(uifile);
                     trackobj = serializer.Deserialize<Dictionary<string, dynamic>>(json);
                 }
                 else // data not available, default to some data

@@ -78,7 +78,7 @@ namespace AC.Launcher
 
                     foreach (var postelement in elements)
                     {
-                        var data = HttpUtility.UrlDecode(System.Text.Encoding.Default.GetString(postelement.GetBytes()));
+                        var data = System.Text.Encoding.Default.GetString(postelement.GetBytes());
 
                         paramscol.Add(HttpUtility.ParseQueryString(data));
                     }

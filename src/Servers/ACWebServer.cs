@@ -106,7 +106,7 @@ namespace AC.Launcher.Servers
             Stop();
 
             _server = new Server();
-            Start(_basepath);
+            Start(_basepath, _port);
 
         }
 
@@ -115,7 +115,7 @@ namespace AC.Launcher.Servers
             Stop(true);
 
             _server = new Server();
-            Start(basepath);
+            Start(basepath, _port);
         }
 
         static void OnRequest(object sender, RequestEventArgs e)

@@ -82,7 +82,7 @@ namespace AC.Launcher.Servers
             string msg = context.DataFrame.ToString();
             string[] splitdata = msg.Split(',');
             string action = splitdata[0];
-            if (msg.ToLower().Contains("ping")) return;
+            if (action.ToLower() == "ping") return;
             Debug.WriteLine("ws data received: " + msg);
             if (splitdata.Length < 2) return;
             string[] parameters = splitdata[1].Split('|');
@@ -165,6 +165,7 @@ namespace AC.Launcher.Servers
                     
                     break;
             }
+            client.Close();
 
 
             try
@@ -222,6 +223,8 @@ namespace AC.Launcher.Servers
 
         static void OnDisconnect(UserContext context)
         {
+            string removed;
+            contexts.TryRemove(context, out removed);
         }
     }
 }

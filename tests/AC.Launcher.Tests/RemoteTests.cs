@@ -109,8 +109,10 @@ namespace AC.Launcher.Tests
 
             var other = _install.App + "launcher/themes/other/";
             _install.Write(other + "remote.html", "<html>other</html>");
+            var moved = _webserver.Port;
             _webserver.Relocate(other);
-            Assert.EndsWith("<html>other</html>", Get(_webserver.Port, "/"));
+            Assert.Equal(moved, _webserver.Port);
+            Assert.EndsWith("<html>other</html>", Get(moved, "/"));
         }
 
         [Fact]
@@ -154,13 +156,16 @@ namespace AC.Launcher.Tests
                 left.Add(Connect(new List<string>()));
             Wait(() => Known.Count == known + 20);
             left.ForEach(ws => ws.Close());
+            // The relay forgets the clients that left.
+            Wait(() => Known.Count == known);
+            Assert.Equal(known, Known.Count);
             var fromA = new List<string>();
             var fromB = new List<string>();
             using (var sim = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9666)))
             using (var a = Connect(fromA))
             using (var b = Connect(fromB))
             {
-                Wait(() => Known.Count == known + 22);
+                Wait(() => Known.Count == known + 2);
                 sim.Client.ReceiveTimeout = 5000;
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 var codes = new Dictionary<string, int> { { "escape", 66 }, { "camera", 67 }, { "reset", 68 }, { "start", 69 } };

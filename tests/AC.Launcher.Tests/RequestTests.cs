@@ -102,6 +102,8 @@ namespace AC.Launcher.Tests
             Directory.CreateDirectory(UserDir + "themes/mine");
             Assert.Equal("{\"a\":1}", Ac("ac://savetofile/mine/data.json", "data=" + Uri.EscapeDataString("{\"a\":1}")));
             Assert.Equal("{\"a\":1}", File.ReadAllText(UserDir + "themes/mine/data.json"));
+            // A posted value is decoded once: its escaped '&', '=' and '+' stay in it.
+            Assert.Equal("a&b=c+d", Ac("ac://savetofile/mine/data.json", "data=" + Uri.EscapeDataString("a&b=c+d")));
         }
 
         [Fact]
@@ -147,6 +149,10 @@ namespace AC.Launcher.Tests
             var lb = new IniFile(AppDir + "leaderboard.ini");
             Assert.Equal("Ann", lb.IniReadValue("LAP_8", "DRIVER"));
             Assert.Equal("1:50.2", lb.IniReadValue("LAP_8", "TIME"));
+            // The first lap of a leaderboard that is not there yet.
+            File.Delete(AppDir + "leaderboard.ini");
+            Assert.Equal("OK", Ac("ac://addtoleaderboard?name=Bob&track=monza&time=1:49.0"));
+            Assert.Equal("Bob", new IniFile(AppDir + "leaderboard.ini").IniReadValue("LAP_1", "DRIVER"));
         }
 
         [Fact]
