@@ -336,10 +336,9 @@ namespace AC.Launcher.Controls
             {
                 try
                 {
-                    // Drops boxes sharing this device object that no longer report assigned. An
-                    // InvalidOperationException from the loop is logged, and the reset still
-                    // continues.
-                    foreach (ControllerAssignmentBox aBox in AssignedDeviceObject.AssignedTo)
+                    // Drops boxes sharing this device object that no longer report assigned. The
+                    // loop runs over a copy, so removing from the list does not end it.
+                    foreach (ControllerAssignmentBox aBox in AssignedDeviceObject.AssignedTo.ToArray())
                     {
                         if (!aBox.IsAssigned)
                             AssignedDeviceObject.AssignedTo.Remove(aBox);

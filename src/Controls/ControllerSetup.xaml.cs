@@ -460,7 +460,7 @@ namespace AC.Launcher.Controls
         private void WizardSave(object sender, EventArgs eventArgs)
         {
             wizardsavehelp("Steering", "STEER", "AXLE");
-            wizardsavehelp("Steering", "STEER", "LOCK", Wizard.WheelDegrees.ToString());
+            wizardsavehelp("Steering", "STEER", "LOCK", Math.Abs(Wizard.WheelDegrees).ToString());
             wizardsavehelp("Steering", "STEER", "SCALE", Wizard.InvertSteering ? "-1" : "1");
             wizardsavehelp("PedalThrottle", "THROTTLE", "AXLE", "NONE", Wizard.MinThrottleFloat, Wizard.MaxThrottleFloat);
             wizardsavehelp("PedalBrake", "BRAKES", "AXLE", "NONE", Wizard.MinBrakeFloat, Wizard.MaxBrakeFloat);
@@ -865,6 +865,7 @@ namespace AC.Launcher.Controls
                         stitchedLog += "Product GUID: " + device.DeviceInformation.ProductGuid + "\n";
                         stitchedLog += gamecontroller.DoiReport;
                     }
+                    else device.Dispose();
 
                     // A controller that is already known but enumerated at another position has
                     // its index updated to match, so saved JOY positions are compared against the
@@ -1231,9 +1232,12 @@ namespace AC.Launcher.Controls
                                             InvertedClutch = MaxClutch < MinClutch;
                                         }
 
-                                        if (assignment.IniSection == "BRAKES") MaxBrake = ControlsIni.IniReadDouble("BRAKES", "MAX");
-                                        MinBrake = ControlsIni.IniReadDouble("BRAKES", "MIN");
-                                        InvertedBrakes = MaxBrake < MinBrake;
+                                        if (assignment.IniSection == "BRAKES")
+                                        {
+                                            MaxBrake = ControlsIni.IniReadDouble("BRAKES", "MAX");
+                                            MinBrake = ControlsIni.IniReadDouble("BRAKES", "MIN");
+                                            InvertedBrakes = MaxBrake < MinBrake;
+                                        }
 
                                         break;
 
@@ -1314,15 +1318,15 @@ namespace AC.Launcher.Controls
             double gamma = 1;
             double ffdvalue = 0;
             double ffgain = 0;
-            // Defaults apply only when a key is missing; TryParse writes 0 on failure, so an
-            // unreadable LOCK gives 0 rather than 40.
+            // Defaults apply when a key is missing or unreadable; TryParse writes 0 on failure, so
+            // LOCK and GAMMA are set back to 40 and 1 then.
             int degrees = 40;
 
             double.TryParse(ControlsIni.IniReadValue("STEER", "FILTER_FF"), out ffdvalue);
             double.TryParse(ControlsIni.IniReadValue("STEER", "FF_GAIN"), out ffgain);
-            double.TryParse(ControlsIni.IniReadValue("BRAKES", "GAMMA"), out gamma);
+            if (!double.TryParse(ControlsIni.IniReadValue("BRAKES", "GAMMA"), out gamma)) gamma = 1;
             string locktext = ControlsIni.IniReadValue("STEER", "LOCK");
-            int.TryParse(locktext, out degrees);
+            if (!int.TryParse(locktext, out degrees)) degrees = 40;
 
             SliderFfbFilter.Value = ffdvalue;
             SliderBrakeGamma.Value = gamma;
@@ -1339,7 +1343,7 @@ namespace AC.Launcher.Controls
 
 
 
-            if (ffgain < 0) InvertFF = true;
+            InvertFF = ffgain < 0;
             // The gain slider shows FF_GAIN×100 without its sign; the sign is carried by InvertFF.
             SliderFfbGain.Value = Math.Abs(ffgain*100);
 
@@ -1431,6 +1435,8 @@ namespace AC.Launcher.Controls
         private void extractControlRange(RangeSlider slider, string section, bool inverted = false,
             bool combined = false)
         {
+            // A combined axis keeps the fixed range that CombinedThrottleChanged wrote.
+            if (combined) return;
             var maxval = (100 - slider.UpperValue) / 50d;
             var minval = slider.LowerValue / 50d;
 

@@ -437,9 +437,9 @@ namespace AC.Launcher.Controls
                                         if (assignment.IniSection == "BRAKES")
                                         {
                                             _maxBrake = ControlsIni.IniReadDouble("BRAKES", "MAX");
+                                            _minBrake = ControlsIni.IniReadDouble("BRAKES", "MIN");
+                                            InvertedBrakes = (_maxBrake < _minBrake);
                                         }
-                                        _minBrake = ControlsIni.IniReadDouble("BRAKES", "MIN");
-                                        InvertedBrakes = (_maxBrake < _minBrake);
                                         break;
                                     case "GEAR_1":
                                     case "GEAR_2":
@@ -1170,7 +1170,7 @@ namespace AC.Launcher.Controls
             #region Wheel Degrees
 
             // LOCK and SCALE are written only when steering was assigned in the wizard.
-            Wizardsavehelp("Steering", "STEER", "LOCK", Wizard.WheelDegrees.ToString());
+            Wizardsavehelp("Steering", "STEER", "LOCK", Math.Abs(Wizard.WheelDegrees).ToString());
             #endregion
 
             #region Invert Steering
@@ -1374,7 +1374,7 @@ namespace AC.Launcher.Controls
             double.TryParse(ControlsIni.IniReadValue("STEER", "FILTER_FF"), out filterff);
             double.TryParse(ControlsIni.IniReadValue("STEER", "FF_GAIN"), out curgain);
 
-            double.TryParse(ControlsIni.IniReadValue("BRAKES", "GAMMA"), out gamma);
+            if (!double.TryParse(ControlsIni.IniReadValue("BRAKES", "GAMMA"), out gamma)) gamma = 1.0;
 
             double.TryParse(ControlsIni.IniReadValue("FF_ENHANCEMENT", "CURBS"), out curving);
             double.TryParse(ControlsIni.IniReadValue("FF_ENHANCEMENT", "ROAD"), out roadconfig);
@@ -1426,12 +1426,9 @@ namespace AC.Launcher.Controls
             UseMouseThrottleBrakes = ControlsIni.IniReadValue("KEYBOARD", "MOUSE_ACCELERATOR_BRAKE") == "1";
             MouseSteeringSpeed.Value = ControlsIni.IniReadDouble("KEYBOARD", "MOUSE_SPEED");
 
-            // A negative gain sets InvertFF, and InvertFFChanged then rewrites FF_GAIN with the
-            // minus sign it already has. The slider shows the magnitude.
-            if (curgain < 0)
-            {
-                InvertFF = true;
-            }
+            // A negative gain sets InvertFF and any other gain clears it; InvertFFChanged then
+            // rewrites FF_GAIN with the sign it already has. The slider shows the magnitude.
+            InvertFF = curgain < 0;
             SliderFfbGain.Value = Math.Abs(curgain*100);
 
             DrawBrakeGraph(gamma);
@@ -1573,6 +1570,11 @@ namespace AC.Launcher.Controls
         /// </summary>
         private void extractControlRange(RangeSlider slider, string section, bool inverted = false, bool combined = false)
         {
+            // A combined axis keeps the fixed range that combined mode wrote.
+            if (combined)
+            {
+                return;
+            }
             var upperValue = slider.UpperValue;
             var lowerValue = slider.LowerValue;
 
@@ -2137,17 +2139,20 @@ namespace AC.Launcher.Controls
                             }
                             if (!success)
                             { 
+                                newdevice.Dispose();
                                 continue;
                             }
                         }
                         catch (DirectInputNotFoundException ex)
                         {
                             System.Diagnostics.Trace.WriteLine(ex.Message);
+                            newdevice.Dispose();
                             continue;
                         }
                         catch (DirectInputException ex)
                         {
                             System.Diagnostics.Trace.WriteLine(ex.Message);
+                            newdevice.Dispose();
                             continue;
                         }
                         // The device keeps index i, and its object changes reach ObjectChanged.
@@ -2168,6 +2173,10 @@ namespace AC.Launcher.Controls
                         deviceInfo += "Instance GUID: " + newdevice.Information.InstanceGuid + "\n";
                         deviceInfo += "Product GUID: " + newdevice.Information.ProductGuid + "\n";
                         deviceInfo += d.DoiReport;
+                    }
+                    else
+                    {
+                        newdevice.Dispose();
                     }
                     // A control already on the panel moves to its new position in the enumeration.
                     if (control != null)

@@ -20,6 +20,7 @@ namespace AC.Launcher.Controls
         {
             this.InitializeComponent();
             ButtonNumber.Content = label;
+            ControlType = AC.Launcher.Controls.DeviceObjectType.Button;
         }
 
         /// <summary>
@@ -52,8 +53,9 @@ namespace AC.Launcher.Controls
             }
             else
             {
-                // The reset above already set these colors, so the release holds them rather than
-                // fading.
+                // The release fades from the pressed look back to the colors set above.
+                backgroundswap.From = Colors.White;
+                labelcolorswap.From = ACRed;
                 backgroundswap.To = ACRed;
                 labelcolorswap.To = Colors.White;
                 backgroundswap.Duration = TimeSpan.FromSeconds(0.1);

@@ -107,8 +107,7 @@ namespace AC.Launcher.Controls {
                 }
             }
 
-            // POV controls are created but never added to POVPanel, so as the code stands this
-            // loop finds no children.
+            // Hat j of the state drives child j of POVPanel, in the order ShowObjects added them.
             for (int j = 0; j < POVPanel.Children.Count; j++) {
                 GameControllerPOVControl controlItem = (GameControllerPOVControl)POVPanel.Children[j];
                 if (controlItem != null) {
@@ -232,6 +231,8 @@ namespace AC.Launcher.Controls {
                     Name = "pov" + count,
                     Index = count,
                 };
+                POVPanel.Children.Add(povitem);
+                ListPOVs.Add(povitem);
                 povitem.ValueChanged += item_ValueChanged;
                 doireport += GetDoiData(instance, count, 0);
                 count++;

@@ -37,12 +37,13 @@ namespace AC.Launcher.Controls
         private readonly string[] BeldelixAxis = { "x", "y", "z", "rotationx", "rotationy", "rotationz", "slider0", "slider1" };
 
         /// <summary>
-        /// Only stores the gamepad state; OnInitialized takes the ShowXbox path whenever this is
-        /// non-null.
+        /// Stores the gamepad state before InitializeComponent, so OnInitialized takes the ShowXbox
+        /// path; there is no device then.
         /// </summary>
         public GameControllerControl(GamepadState gpad)
         {
             _gamepadstate = gpad;
+            InitializeComponent();
         }
 
         public GameControllerControl(Joystick device)
@@ -137,11 +138,14 @@ namespace AC.Launcher.Controls
         /// </summary>
         protected override void OnInitialized(EventArgs e)
         {
-            lbl_DeviceName.Content = _device.Information.InstanceName;
-            _currentstate = _device.GetCurrentState();
-            _deviceButtons = _device.GetObjects(ObjectDeviceType.Button);
-            _devicePOV = _device.GetObjects(ObjectDeviceType.PointOfViewController);
-            _deviceAxes = _device.GetObjects(ObjectDeviceType.Axis);
+            if (_device != null)
+            {
+                lbl_DeviceName.Content = _device.Information.InstanceName;
+                _currentstate = _device.GetCurrentState();
+                _deviceButtons = _device.GetObjects(ObjectDeviceType.Button);
+                _devicePOV = _device.GetObjects(ObjectDeviceType.PointOfViewController);
+                _deviceAxes = _device.GetObjects(ObjectDeviceType.Axis);
+            }
             if (_gamepadstate == null)
                 ShowObjects();
             else
@@ -235,6 +239,7 @@ namespace AC.Launcher.Controls
             foreach (DeviceObjectInstance doi in _deviceAxes)
             {
                 log += GetDoiData(doi, j, 0, doi.Name);
+                j++;
             }
 
             log += "\n\tButtons\n";

@@ -19,6 +19,7 @@ namespace AC.Launcher.Controls {
 								} else if ((bool)e.OldValue) {
 									target.PreviewKeyDown -= targetTabControl_PreviewKeyDown;
 									target.Unloaded -= targetTabControl_Unloaded;
+									target.Loaded -= targetTabControl_Loaded;
 								}
 							}
 						}
@@ -35,6 +36,17 @@ namespace AC.Launcher.Controls {
 			var target = sender as TabControl;
 			target.PreviewKeyDown -= targetTabControl_PreviewKeyDown;
 			target.Unloaded -= targetTabControl_Unloaded;
+			target.Loaded += targetTabControl_Loaded;
+		}
+
+		/// <summary>
+		/// A tab control that is loaded again after an unload takes its handlers back.
+		/// </summary>
+		static void targetTabControl_Loaded(object sender, RoutedEventArgs e) {
+			var target = sender as TabControl;
+			target.Loaded -= targetTabControl_Loaded;
+			target.PreviewKeyDown += targetTabControl_PreviewKeyDown;
+			target.Unloaded += targetTabControl_Unloaded;
 		}
 
 		/// <summary>

@@ -99,6 +99,12 @@ namespace AC.Launcher.Controls
             Visibility = Visibility.Hidden;
             // A new dictionary rather than Clear, so the next run starts empty.
             Assignments = new Dictionary<string, ControllerObjectControl>();
+            // The next run measures the wheel, the pedals and the shifter again.
+            WheelDegrees = 0;
+            InvertSteering = InvertThrottle = InvertBrake = InvertClutch = HShifterActive = false;
+            MinThrottle = MaxThrottle = MinBrake = MaxBrake = MinClutch = MaxClutch = -65535;
+            HShifterControllerIndex = -1;
+            _axisMovement = new int[64,8];
             Pedals.PressPedal(WizardPedal.None, false);
             Stage = WizardStage.Welcome;
             Welcome.IsSelected = true;
@@ -238,7 +244,7 @@ namespace AC.Launcher.Controls
                 axisValue = AxisValue(Assignments["Steering"]);
                 // Centred at 32767: a full-range value gives half of WheelDegrees each way.
                 // Example: 720 degrees at 65535 gives about 360.
-                angle = (double)(WheelDegrees * (axisValue - 32767)) / 65535;
+                angle = (double)(Math.Abs(WheelDegrees) * (axisValue - 32767)) / 65535;
                 if (InvertSteering) angle = -angle;
                 FinalWheel.RotateTo((int)angle);
             }
@@ -475,7 +481,7 @@ namespace AC.Launcher.Controls
 
                     ContinueButton(false, repeat: 2, msec: 500);
                     TextBrake.IsSelected = true;
-                    CombinePedals = false;
+                    if (!Assignments.ContainsKey("PedalBrake")) CombinePedals = false;
                     Pedals.PressPedal(WizardPedal.Brake);
                     if (!Assignments.ContainsKey("PedalBrake"))
                     {
@@ -906,7 +912,7 @@ namespace AC.Launcher.Controls
             {
                 // Any H gear key not yet added throws, and the catch answers false, so this only
                 // returns true once all these keys exist.
-                result = AreControlsSame(sender, Assignments["Gear1"]) || AreControlsSame(sender, Assignments["Gear2"]) || AreControlsSame(sender, Assignments["Gear3"]) || AreControlsSame(sender, Assignments["Gear4"]) || AreControlsSame(sender, Assignments["Gear5"]) || AreControlsSame(sender, Assignments["Gear6"]) || AreControlsSame(sender, Assignments["Gear7"]) || AreControlsSame(sender, Assignments["Gear8"]);
+                result = AreControlsSame(sender, Assignments["Gear1"]) || AreControlsSame(sender, Assignments["Gear2"]) || AreControlsSame(sender, Assignments["Gear3"]) || AreControlsSame(sender, Assignments["Gear4"]) || AreControlsSame(sender, Assignments["Gear5"]) || AreControlsSame(sender, Assignments["Gear6"]) || AreControlsSame(sender, Assignments["Gear7"]) || AreControlsSame(sender, Assignments["GearR"]);
             }
             catch ( KeyNotFoundException)
             {
@@ -947,6 +953,12 @@ namespace AC.Launcher.Controls
             if (WizardSave != null) WizardSave(this, new EventArgs());
             Visibility = Visibility.Hidden;
             Assignments = new Dictionary<string, ControllerObjectControl>();
+            // The next run measures the wheel, the pedals and the shifter again.
+            WheelDegrees = 0;
+            InvertSteering = InvertThrottle = InvertBrake = InvertClutch = HShifterActive = false;
+            MinThrottle = MaxThrottle = MinBrake = MaxBrake = MinClutch = MaxClutch = -65535;
+            HShifterControllerIndex = -1;
+            _axisMovement = new int[64,8];
             Pedals.PressPedal(WizardPedal.None, false);
             Stage = WizardStage.Welcome;
             Welcome.IsSelected = true;
