@@ -274,8 +274,8 @@ namespace AC.Launcher
                     {
                         if (arg.Contains("="))
                         {
-                            var split = arg.Split(new [] {'='});
-                            commandLine.AppendSwitch(split[0],split[1]);    
+                            var split = arg.Split(new [] {'='}, 2);
+                            commandLine.AppendSwitch(split[0].Replace("--", ""),split[1]);    
                         } else commandLine.AppendSwitch(arg.Replace("--", ""));
                         
                     }

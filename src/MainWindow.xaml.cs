@@ -72,6 +72,9 @@ namespace AC.Launcher {
         [DllImport("gdi32.dll")]
         public static extern bool SwapBuffers(IntPtr hdc);
 
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         [DllImport("user32", SetLastError = true)]
         internal static extern int GetWindowText(IntPtr hWnd, [Out, MarshalAs(UnmanagedType.LPTStr)]StringBuilder lpString, int nMaxCount);
 
@@ -287,10 +290,16 @@ namespace AC.Launcher {
                         key.SetValue("header", "");
                         object oStuff = System.Reflection.Missing.Value;
                         object oData = (short)2;
-                        ia.ExecWB(SHDocVw.OLECMDID.OLECMDID_PRINT, SHDocVw.OLECMDEXECOPT.OLECMDEXECOPT_DONTPROMPTUSER, ref oData,
-                            ref oStuff);
-                        key.SetValue("footer", footer);
-                        key.SetValue("header", header);
+                        try
+                        {
+                            ia.ExecWB(SHDocVw.OLECMDID.OLECMDID_PRINT, SHDocVw.OLECMDEXECOPT.OLECMDEXECOPT_DONTPROMPTUSER, ref oData,
+                                ref oStuff);
+                        }
+                        finally
+                        {
+                            key.SetValue("footer", footer);
+                            key.SetValue("header", header);
+                        }
                     }
                 }
             });
@@ -606,8 +615,8 @@ namespace AC.Launcher {
                         if (_webserver != null)
                             _webserver.Stop(true);
                         
-                        _websockets = new ACWebSocket();
-                        Trace.WriteLine("UIRemote started websocket server on port " + 8090);             
+                        _websockets = new ACWebSocket(ws);
+                        Trace.WriteLine("UIRemote started websocket server on port " + ws);             
                         
                         _webserver = new ACWebServer(basepath,http);
                         Trace.WriteLine("UIRemote started webserver on port " + _webserver.Port + ", basepath: " + basepath);
@@ -619,6 +628,8 @@ namespace AC.Launcher {
                             _websockets.Stop();
                         if (_webserver != null)
                             _webserver.Stop(true);
+                        // A stopped web server no longer follows the theme.
+                        _webserver = null;
                     }
                 }
                 if (e.FunctionName == "home")
@@ -1623,12 +1634,15 @@ namespace AC.Launcher {
             PrintWindow(new WindowInteropHelper(this).Handle, winformsDrawGraphics.GetHdc(),1);
             winformsDrawGraphics.ReleaseHdc();
             winformsDrawGraphics.Flush();
+            var hBitmap = winformsDrawBitmap.GetHbitmap();
             var wpfDrawBitmap = Imaging.CreateBitmapSourceFromHBitmap(
-                    winformsDrawBitmap.GetHbitmap(),
+                    hBitmap,
                     IntPtr.Zero,
                     Int32Rect.Empty,
                     BitmapSizeOptions.FromEmptyOptions());
             wpfDrawBitmap.Freeze();
+            DeleteObject(hBitmap);
+            winformsDrawGraphics.Dispose();
             winformsDrawBitmap.Dispose();
 
             return wpfDrawBitmap;

@@ -33,10 +33,10 @@ namespace AC.Launcher
             try
             {
                 type.InvokeMember("s_userDefaultCulture",
-                    BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.Static, null,
+                    BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.Static, null,
                     culture, new object[] { culture });
                 type.InvokeMember("s_userDefaultUICulture",
-                    BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.Static, null,
+                    BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.Static, null,
                     culture, new object[] { culture });
             }
             catch
@@ -46,10 +46,10 @@ namespace AC.Launcher
 
             try
             {
-                type.InvokeMember("m_userDefaultCulture", BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.Static, null,
+                type.InvokeMember("m_userDefaultCulture", BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.Static, null,
                     culture, new object[] { culture });
 
-                type.InvokeMember("m_userDefaultUICulture", BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.Static, null,
+                type.InvokeMember("m_userDefaultUICulture", BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.Static, null,
                     culture, new object[] { culture });
             }
             catch
@@ -155,7 +155,7 @@ namespace AC.Launcher
                     var sInfo = new ProcessStartInfo { UseShellExecute = true, FileName = "http://www.microsoft.com/en-us/download/details.aspx?id=17718" };
                     Process.Start(sInfo);
                 }
-                app.MainWindow.Close();
+                if (app != null && app.MainWindow != null) app.MainWindow.Close();
                 app = null;
             }
 
@@ -170,7 +170,7 @@ namespace AC.Launcher
                 assemblyMissing = true;
                 Trace.WriteLine("Missing file: " + assemblyPath);
 
-                app.MainWindow.Close();
+                if (app != null && app.MainWindow != null) app.MainWindow.Close();
                 MessageBox.Show("The Assetto Corsa Launcher is missing a file:\nlauncher\\support\\" + filename, "Missing file",
                     MessageBoxButton.OK, MessageBoxImage.Hand);
                 // GO HOME

@@ -20,7 +20,8 @@ namespace AC.Launcher.Servers
 
         static int _port = 8090;
 
-        public ACWebSocket() {
+        public ACWebSocket(int port = 8090) {
+            _port = port;
             try
             {
                 Trace.WriteLine("ACWebSocket, starting new instance");

@@ -58,7 +58,7 @@ namespace AC.Launcher.Utility
                 if (!ContainsKey(key))
                 {
                     if (_writemode) _langini.IniWriteValue("STRINGS", key, txt);
-                    this[inkey] = txt;
+                    this[key] = txt;
                     // Literal "\n" sequences become real line breaks.
                     return txt.Replace("\\n", "\n");
                 }
