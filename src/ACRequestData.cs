@@ -1,34 +1,32 @@
 using System.Text;
-using Microsoft.Win32;
 using System.IO;
-using System.Windows;
 
 namespace AC.Launcher{
     public class ACRequestData {
         public string MimeType;
         public bool ReturnValue;
 		
-		public Stream stream = new System.IO.MemoryStream();
+		public Stream stream = new MemoryStream();
 		
-		public ACRequestData(bool _returnValue, string _mimeType, Stream _Stream) {
-            ReturnValue = _returnValue;
-            MimeType = _mimeType;			
-			stream = _Stream;
+		public ACRequestData(bool returnValue, string mimeType, Stream stream) {
+            ReturnValue = returnValue;
+            MimeType = mimeType;			
+			this.stream = stream;
         }
 
-		public ACRequestData(bool _returnValue, string _mimeType, string _data) {
-            ReturnValue = _returnValue;
-            MimeType = _mimeType;			
+		public ACRequestData(bool returnValue, string mimeType, string data) {
+            ReturnValue = returnValue;
+            MimeType = mimeType;			
 			// Encoding.UTF8.GetBytes throws on null text; an empty string gives an empty stream
 			// positioned at 0.
-			stream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(_data));
+			stream = new MemoryStream(Encoding.UTF8.GetBytes(data));
         }
 		
         /// <summary>
         /// MimeType stays null here and the body is the empty stream set by the field initializer.
         /// </summary>
-        public ACRequestData(bool _returnValue) {
-            ReturnValue = _returnValue;
+        public ACRequestData(bool returnValue) {
+            ReturnValue = returnValue;
         }
     }
 

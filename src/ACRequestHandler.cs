@@ -1,6 +1,4 @@
 using System.Collections.Specialized;
-using System.Windows.Interop;
-using AC.Launcher;
 using AC.Launcher.Utility;
 using System;
 using System.Collections.Generic;
@@ -8,25 +6,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection.Emit;
-using System.Security.Cryptography;
-using System.Security.Policy;
 using System.Text;
-using System.Threading;
-using System.Timers;
 using System.Windows;
-using System.Windows.Documents;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using System.Xml.Serialization;
-using Application = System.Windows.Forms.Application;
-using Convert = System.Convert;
 using IniFile = AC.Launcher.Utility.IniFile;
-using Timer = System.Timers.Timer;
 using System.Text.RegularExpressions;
-using System.Windows.Controls;
 using System.Web;
-using System.Collections;
 using System.Web.Script.Serialization;
 
 
@@ -87,18 +71,13 @@ namespace AC.Launcher
 
         private ACRequestData InitJSLibs(string Path, NameValueCollection Parameters)
         {
-            MemoryStream responseStream = new MemoryStream(Encoding.UTF8.GetBytes(Resources.JS.jquery));
-            ACRequestData requestData = new ACRequestData(true, "application/javascript", (Stream)responseStream);
-            return requestData;
+            return new ACRequestData(true, "application/javascript", Resources.JS.jquery);
         }
 
 
         private ACRequestData GetVideoModesJson(string Path, NameValueCollection Parameters)
         {
-            string json = GetVideoModeList();
-            MemoryStream responseStream = new MemoryStream(Encoding.UTF8.GetBytes(json));
-            ACRequestData requestData = new ACRequestData(true, "application/json", (Stream)responseStream);
-            return requestData;
+            return new ACRequestData(true, "application/json", GetVideoModeList());
         }
 
 
@@ -112,7 +91,7 @@ namespace AC.Launcher
             return Message("OK");
         }
 
-        private ACRequestData Calibrate(string arg1, NameValueCollection arg2)
+        private ACRequestData Calibrate(string urlPath, NameValueCollection Parameters)
         {
             var processes = Process.GetProcessesByName("alnotroCalibration");
             var alnotroCalibration = new Process
@@ -123,15 +102,13 @@ namespace AC.Launcher
                     WorkingDirectory =  AppFolder.AppPath
                 }
             };
-            bool isRunning = processes.Length > 0;
-            if (isRunning != true)
+            if (processes.Length == 0)
             {
                 alnotroCalibration.Start();
                 Trace.WriteLine(DateTime.Now + " >> alnotro calibration start ");
             }
 
             alnotroCalibration.Close();
-            alnotroCalibration = null;
             return Message("OK");
         }
 
@@ -142,16 +119,16 @@ namespace AC.Launcher
             string trackName = Parameters["track"];
             string carName = "f1";
             string lapTime = Parameters["time"];
-            IniFile lb = new IniFile(filePath);
-            List<string> categories = lb.GetCategories();
+            IniFile leaderboard = new IniFile(filePath);
+            List<string> categories = leaderboard.GetCategories();
             string lastCatId = categories.Count > 0 ? categories[(categories.Count - 1)].Replace("LAP_", "") : "";
             int catId = 0;
             int.TryParse(lastCatId, out catId);
             catId++; // new id
-            lb.IniWriteValue("LAP_" + catId, "DRIVER", driverName);
-            lb.IniWriteValue("LAP_" + catId, "CAR", carName);
-            lb.IniWriteValue("LAP_" + catId, "TRACK", trackName);
-            lb.IniWriteValue("LAP_" + catId, "TIME", lapTime);
+            leaderboard.IniWriteValue("LAP_" + catId, "DRIVER", driverName);
+            leaderboard.IniWriteValue("LAP_" + catId, "CAR", carName);
+            leaderboard.IniWriteValue("LAP_" + catId, "TRACK", trackName);
+            leaderboard.IniWriteValue("LAP_" + catId, "TIME", lapTime);
             return Message("OK");
         }
 
@@ -232,9 +209,8 @@ namespace AC.Launcher
             var sendurl = "http://www.licensing.example/ACReports/receive.aspx?"
                     + "rc=" + GetLicenseRequestCode() + "&"
                     + "pc=" + paycode;
-            WebClient wc = new WebClient();
-            byte[] result = wc.UploadFile(sendurl, filename);
-            return System.Text.Encoding.ASCII.GetString(result);
+            byte[] result = new WebClient().UploadFile(sendurl, filename);
+            return Encoding.ASCII.GetString(result);
         }
 
         private ACRequestData OpenForum(string Path, NameValueCollection Parameters)
@@ -302,9 +278,7 @@ namespace AC.Launcher
             // check source
             if (File.Exists(source))
                 File.Copy(source, target, true);
-            ACRequestData req = Message("" + File.Exists(source));
-
-            return req;
+            return Message("" + File.Exists(source));
         }
 
         private static bool IsInsideFolder(string baseDir, string path)
@@ -320,16 +294,12 @@ namespace AC.Launcher
         #region IniToJSON
         private ACRequestData mapIniToJSON(string Path, NameValueCollection Parameters)
         {
-            ACRequestData req = new ACRequestData(false);
-
-            return req;
+            return new ACRequestData(false);
         }
 
         private ACRequestData mapJSONToIni(string Path, NameValueCollection Parameters)
         {
-            ACRequestData req = new ACRequestData(false);
-
-            return req;
+            return new ACRequestData(false);
         }
         #endregion
 
@@ -342,9 +312,7 @@ namespace AC.Launcher
             // check source
             if (File.Exists(source))
                 File.Copy(source, target, true);
-            ACRequestData req = Message("" + File.Exists(source));
-
-            return req;
+            return Message("" + File.Exists(source));
         }
 
 
@@ -405,10 +373,7 @@ namespace AC.Launcher
             }
 
 
-            MemoryStream responseStream = new MemoryStream(Encoding.UTF8.GetBytes(json));
-            ACRequestData requestData = new ACRequestData(true, "application/json", responseStream);
-
-            return requestData;
+            return new ACRequestData(true, "application/json", json);
         }
 
         private ACRequestData saveToFile(string urlPath, NameValueCollection Parameters)
@@ -429,12 +394,7 @@ namespace AC.Launcher
             Trace.WriteLine("saveToFile with " + Parameters.Count + " parameters");
             Trace.WriteLine("Saving data to " + root);
 
-            MemoryStream responseStream = new MemoryStream(Encoding.UTF8.GetBytes(contents ?? ""));
-            ACRequestData requestData = new ACRequestData(true, "application/json", responseStream);
-
-
-
-            return requestData;
+            return new ACRequestData(true, "application/json", contents ?? "");
         }
 
         private ACRequestData saveJSONtoIni(string urlPath, NameValueCollection Parameters)
@@ -445,7 +405,7 @@ namespace AC.Launcher
             if (!IsInsideFolder(AppFolder.UserDataPath, targetfile))
                 throw new UnauthorizedAccessException();
 
-            IniFile w = new IniFile(targetfile);
+            IniFile ini = new IniFile(targetfile);
             for (int i = 0; i < Parameters.Count; i++)
             {
                 string key = Parameters.Keys[i];
@@ -453,13 +413,10 @@ namespace AC.Launcher
                 string section = index != -1 ? key.Substring(0, index) : key;
                 string command = key.Substring(index + 1, key.Length - index - 2);
                 string value = Parameters[i];
-                w.IniWriteValue(section, command, value);
+                ini.IniWriteValue(section, command, value);
             }
 
-            MemoryStream responseStream = new MemoryStream(Encoding.UTF8.GetBytes("{ \"success\" : \"true\", \"message\" : \"Saved as " + urlPath + "\" }"));
-            ACRequestData requestData = new ACRequestData(true, "application/json", responseStream);
-
-            return requestData;
+            return new ACRequestData(true, "application/json", "{ \"success\" : \"true\", \"message\" : \"Saved as " + urlPath + "\" }");
         }
 
 
@@ -505,8 +462,7 @@ namespace AC.Launcher
 
             string item = ini.IniReadValue(section, setting);
 
-            ACRequestData req = Message(item);
-            return req;
+            return Message(item);
         }
         private ACRequestData getSettings(string urlPath, NameValueCollection Parameters)
         {
@@ -528,11 +484,7 @@ namespace AC.Launcher
                 }
             }
 
-            MemoryStream responseStream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(list));
-            ACRequestData requestData = new ACRequestData(true, "text/html", responseStream);
-
-
-            return requestData;
+            return new ACRequestData(true, "text/html", list);
         }
 
         private ACRequestData Home(string urlPath, NameValueCollection Parameters)
@@ -639,9 +591,9 @@ namespace AC.Launcher
                     limit = Regex.Replace(limit, @"[^\d]", string.Empty, RegexOptions.Multiline).TrimEnd();
                     int limiter = System.Convert.ToInt32(limit);
 
-                    string csharpsucks = File.ReadAllText(torquecurve);
-                    csharpsucks = Regex.Replace(csharpsucks, @"^\s*$\n", string.Empty, RegexOptions.Multiline).TrimEnd();
-                    string[] tqdata = csharpsucks.Split('\n');
+                    string lut = File.ReadAllText(torquecurve);
+                    lut = Regex.Replace(lut, @"^\s*$\n", string.Empty, RegexOptions.Multiline).TrimEnd();
+                    string[] tqdata = lut.Split('\n');
                     string[][] tqdataNice = new string[tqdata.Length][];
 
                     // cleanup
@@ -656,7 +608,6 @@ namespace AC.Launcher
                             string[] rows = tqdata[i].Replace("\r", "").Split('|');
                             if (limiter >= System.Convert.ToInt32(rows[0]) || i == tqdataNice.Length - 1)
                             {
-                              tqdataNice[i] = new string[2];
                               tqdataNice[i] = rows;
                             }
                         }
@@ -774,8 +725,7 @@ namespace AC.Launcher
 
             ini.IniWriteValue(section.ToUpper(), setting.ToUpper(), value);
 
-            ACRequestData req = new ACRequestData(false);
-            return req;
+            return new ACRequestData(false);
         }
 
         private ACRequestData setVolume(string urlPath, NameValueCollection Parameters)
@@ -828,10 +778,9 @@ namespace AC.Launcher
             foreach (var line in lines)
             {
                 var resData = line.Split(',');
-                int tmpId = 0;
-                int.TryParse(resData[0], out tmpId);
-                tmpId = tmpId + 1;
-                resData[0] = tmpId.ToString();
+                int modeId = 0;
+                int.TryParse(resData[0], out modeId);
+                resData[0] = (modeId + 1).ToString();
 
                 parsedLines.Add(resData);
             }
@@ -959,14 +908,13 @@ namespace AC.Launcher
                 if (process.MainWindowTitle == "Assetto Corsa")
                     isRunning = true;
             }
-            if (isRunning != true)
+            if (!isRunning)
             {
                 acs.Start();
                 Trace.WriteLine(DateTime.Now + " >> acs start ");
             }
 
             acs.Close();
-            acs = null;
 
             return new ACRequestData(false);
         }
@@ -984,9 +932,9 @@ namespace AC.Launcher
             IniFile ini = new IniFile(AppIniFile.Get("showroom_start"));
             ini.IniWriteValue("SHOWROOM", "CAR", Parameters["car"]);
             ini.IniWriteValue("SHOWROOM", "SKIN", Parameters["skin"]);
-            Process acs = new Process { StartInfo = { FileName = AppFolder.AppPath + "\\acShowroom.exe" } };
-            acs.Start();
-            ACShowroom.ShowroomProcess = acs;
+            Process showroom = new Process { StartInfo = { FileName = AppFolder.AppPath + "\\acShowroom.exe" } };
+            showroom.Start();
+            ACShowroom.ShowroomProcess = showroom;
 
             return new ACRequestData(false);
         }
@@ -1001,11 +949,7 @@ namespace AC.Launcher
 
         private ACRequestData Utility(string Path, NameValueCollection Parameters)
         {
-            var payloadJson = ACUtility.GetAvailableResolutionsJSON();
-
-            MemoryStream responseStream = new MemoryStream(Encoding.UTF8.GetBytes(payloadJson));
-            ACRequestData requestData = new ACRequestData(true, "application/json", responseStream);
-            return requestData;
+            return new ACRequestData(true, "application/json", ACUtility.GetAvailableResolutionsJSON());
         }
     }
 }

@@ -1,12 +1,7 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text;
 using System.Web;
-using System.Windows.Forms;
 using Xilium.CefGlue;
-using Microsoft.VisualBasic.Devices;
 using System.Threading;
 
 namespace AC.Launcher
@@ -62,8 +57,7 @@ namespace AC.Launcher
 
         protected bool DoProcess(CefRequest request, CefCallback callback)
         {
-            var url = request.Url;
-            Uri uri = new Uri(url);
+            Uri uri = new Uri(request.Url);
             var functionname = uri.Host;
             var path = uri.AbsolutePath;
 
@@ -85,26 +79,25 @@ namespace AC.Launcher
                 }
             }
 
-            var data1 = new ACRequestData(false);
-            var Handler = new ACRequestHandler();
-            var functions = Handler.Handlers;
+            var requestData = new ACRequestData(false);
+            var functions = new ACRequestHandler().Handlers;
             if (functions.ContainsKey(functionname))
             {
                 try
                 {
-                    data1 = functions[functionname](path, paramscol);
+                    requestData = functions[functionname](path, paramscol);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
-                    data1 = ACRequestHandler.Message("A name/value pair is required: ac://setsetting/<inifile>?[<section>/]<name>=<value>", true);
+                    requestData = ACRequestHandler.Message("A name/value pair is required: ac://setsetting/<inifile>?[<section>/]<name>=<value>", true);
                 }
                 catch (FileNotFoundException fn)
                 {
-                    data1 = ACRequestHandler.Message("No such file: " + fn.FileName);
+                    requestData = ACRequestHandler.Message("No such file: " + fn.FileName);
                 }
                 catch (Exception ex)
                 {
-                    data1 = ACRequestHandler.Message("ERROR\n" + ex.Message);
+                    requestData = ACRequestHandler.Message("ERROR\n" + ex.Message);
                 }
             }
 
@@ -112,36 +105,28 @@ namespace AC.Launcher
 
             status = 200;
             statusText = "OK";
-            _mimeType = data1.MimeType;
+            _mimeType = requestData.MimeType;
 
-            stream = data1.stream;
+            stream = requestData.stream;
             callback.Continue();
 
-            OnSchemeHandled(new ACSchemeHandlerEventArgs { Data = data1, FunctionName = functionname, Path = path, Parameters = paramscol });
+            OnSchemeHandled(new ACSchemeHandlerEventArgs { Data = requestData, FunctionName = functionname, Path = path, Parameters = paramscol });
 
-            return data1.ReturnValue;
+            return requestData.ReturnValue;
         }
 
         protected override bool ProcessRequest(CefRequest request, CefCallback callback)
         {
-            var url = request.Url;
-            Uri uri = new Uri(url);
-            var functionNAme = uri.Host;
+            Uri uri = new Uri(request.Url);
             var paramscol = HttpUtility.ParseQueryString(uri.Query);
 
             if (paramscol["async"] == "true")
             {
-                ThreadStart ths = delegate
-                    {
-                        this.DoProcess(request, callback);
-                    };
-                var th = new Thread(ths);
-                th.Start();
+                new Thread(() => DoProcess(request, callback)).Start();
                 return true;
             }
 
-            var ret = DoProcess(request, callback);
-            return ret;
+            return DoProcess(request, callback);
         }
 
         protected override bool ReadResponse(System.IO.Stream response, int bytesToRead, out int bytesRead, CefCallback callback)

@@ -5,64 +5,16 @@ namespace AC.Launcher
 {
 	public class ACSchemeHandlerEventArgs : EventArgs
 	{
-		private ACRequestData data;
+		public ACRequestData Data { get; set; }
 
-		private string functionName;
-
-		private NameValueCollection parameters;
-
-		private string path;
-
-		public ACRequestData Data
-		{
-			get
-			{
-				return this.data;
-			}
-			set
-			{
-				this.data = value;
-			}
-		}
-
-		public string FunctionName
-		{
-			get
-			{
-				return this.functionName;
-			}
-			set
-			{
-				this.functionName = value;
-			}
-		}
+		public string FunctionName { get; set; }
 
 		/// <summary>
 		/// One key can hold several values; NameValueCollection.Get returns them comma-joined.
 		/// </summary>
-		public NameValueCollection Parameters
-		{
-			get
-			{
-				return this.parameters;
-			}
-			set
-			{
-				this.parameters = value;
-			}
-		}
+		public NameValueCollection Parameters { get; set; }
 
-		public string Path
-		{
-			get
-			{
-				return this.path;
-			}
-			set
-			{
-				this.path = value;
-			}
-		}
+		public string Path { get; set; }
 
 		/// <summary>
 		/// Sets nothing, so every property stays null until assigned; handlers should check before

@@ -5,8 +5,6 @@ using HttpServer.Logging;
 using HttpServer.Modules;
 using HttpServer.Resources;
 using HttpServer.Routing;
-using System;
-using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
@@ -124,8 +122,7 @@ namespace AC.Launcher.Servers
             {
                 e.IsHandled = true;
                 System.Diagnostics.Trace.WriteLine("Request for " + e.Request.Uri + " - " + e.Response.Status + " :: " + e.Response.Reason);
-                var Handler = new ACRequestHandler();
-                var functions = Handler.Handlers;
+                var functions = new ACRequestHandler().Handlers;
 
                 var data = functions["initjslibs"]("", new NameValueCollection());
 
@@ -144,8 +141,7 @@ namespace AC.Launcher.Servers
             {
                 e.IsHandled = true;
                 System.Diagnostics.Trace.WriteLine("Request for " + e.Request.Uri + " - " + e.Response.Status + " :: " + e.Response.Reason);
-                var Handler = new ACRequestHandler();
-                var functions = Handler.Handlers;
+                var functions = new ACRequestHandler().Handlers;
 
                 var data = functions["listtracks"]("", new NameValueCollection());
 
@@ -164,8 +160,7 @@ namespace AC.Launcher.Servers
             {
                 e.IsHandled = true;
                 System.Diagnostics.Trace.WriteLine("Request for " + e.Request.Uri + " - " + e.Response.Status + " :: " + e.Response.Reason);
-                var Handler = new ACRequestHandler();
-                var functions = Handler.Handlers;
+                var functions = new ACRequestHandler().Handlers;
 
                 var data = functions["listcars"]("", new NameValueCollection());
 

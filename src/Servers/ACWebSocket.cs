@@ -6,10 +6,8 @@ using Alchemy.Classes;
 using AC.Launcher.Utility;
 using System.IO;
 using System.Net.Sockets;
-using System.Collections.Generic;
 using System.Collections.Concurrent;
 
-using System.Text;
 
 namespace AC.Launcher.Servers
 {
@@ -102,64 +100,60 @@ namespace AC.Launcher.Servers
                     if (IsUnder(AppFolder.UserTemplateDir, src) && IsUnder(AppFolder.UserConfigDir, dest) && File.Exists(src)) File.Copy(src, dest, true);
                     break;
                 case "startrace":
-                    string fname = parameters[0];
-                    string keyname = parameters[1];
-                    int tmpval = 0;
-                    int tmpval2 = 0;
+                    string section = parameters[0];
+                    string key = parameters[1];
+                    int raceCount = 0;
+                    int totalCount = 0;
                     string raceval = "";
                     string totalval = "";
                     string statsfile = AppFolder.UserLogsDir + "stats.log";
                     if (!File.Exists(statsfile))
                     {
                         FileStream fs = File.Create(statsfile);
-                        StreamWriter tr = new StreamWriter(fs);
-                        tr.WriteLine("[RACE1]\naids1=0\naids2=0\naids3=0\ntotal=0\n\n");
-                        tr.WriteLine("[RACE2]\naids1=0\naids2=0\naids3=0\ntotal=0\n\n");
-                        tr.WriteLine("[RACE3]\naids1=0\naids2=0\naids3=0\ntotal=0\n\n");
-                        tr.WriteLine("[RACE4]\naids1=0\naids2=0\naids3=0\ntotal=0");
-                        tr.Close();
+                        StreamWriter writer = new StreamWriter(fs);
+                        writer.WriteLine("[RACE1]\naids1=0\naids2=0\naids3=0\ntotal=0\n\n");
+                        writer.WriteLine("[RACE2]\naids1=0\naids2=0\naids3=0\ntotal=0\n\n");
+                        writer.WriteLine("[RACE3]\naids1=0\naids2=0\naids3=0\ntotal=0\n\n");
+                        writer.WriteLine("[RACE4]\naids1=0\naids2=0\naids3=0\ntotal=0");
+                        writer.Close();
                         fs.Close();
                     }
-                    IniFile gst = new IniFile(statsfile);
-                    raceval = gst.IniReadValue(fname, keyname);
-                    totalval = gst.IniReadValue(fname, "total");
-                    int.TryParse(raceval, out tmpval);
-                    int.TryParse(totalval, out tmpval2);
-                    tmpval++;
-                    tmpval2++;
-                    gst.IniWriteValue(fname, keyname, tmpval.ToString());
-                    gst.IniWriteValue(fname, "total", tmpval2.ToString());
+                    IniFile stats = new IniFile(statsfile);
+                    raceval = stats.IniReadValue(section, key);
+                    totalval = stats.IniReadValue(section, "total");
+                    int.TryParse(raceval, out raceCount);
+                    int.TryParse(totalval, out totalCount);
+                    raceCount++;
+                    totalCount++;
+                    stats.IniWriteValue(section, key, raceCount.ToString());
+                    stats.IniWriteValue(section, "total", totalCount.ToString());
 
-                    Process[] pn = Process.GetProcesses();
+                    Process[] processes = Process.GetProcesses();
                     Process p = new Process();
                     p.StartInfo.FileName = AppFolder.AppPath + "\\acs.exe";
                     p.StartInfo.Verb = "runas";
                     if (File.Exists(p.StartInfo.FileName))
                     {
                         bool started = false;
-                        foreach (Process cp in pn)
+                        foreach (Process process in processes)
                         {
-                            if (cp.MainWindowTitle == "Assetto Corsa") started = true;
+                            if (process.MainWindowTitle == "Assetto Corsa") started = true;
                         }
                         if (!started) p.Start();
                     }
                     break;
                 case "escape":
-                    byte[] dat2 = BitConverter.GetBytes(66);
-                    client.SendTo(dat2, endPoint);
+                    client.SendTo(BitConverter.GetBytes(66), endPoint);
                     Trace.WriteLine("Send escape to sim - UDP 9666");
                     break;
                 case "camera":
-                    byte[] dat3 = BitConverter.GetBytes(67);
-                    client.SendTo(dat3, endPoint);
+                    client.SendTo(BitConverter.GetBytes(67), endPoint);
                     break;
                 case "reset":
-                    byte[] dat4 = BitConverter.GetBytes(68);
-                    client.SendTo(dat4, endPoint);
+                    client.SendTo(BitConverter.GetBytes(68), endPoint);
                     break;
                 case "start":
-                    byte[] dat = BitConverter.GetBytes(69);
-                    client.SendTo(dat, endPoint);
+                    client.SendTo(BitConverter.GetBytes(69), endPoint);
                     Trace.WriteLine("Send start to sim - UDP 9666");
                     break;
                 default:
@@ -171,11 +165,11 @@ namespace AC.Launcher.Servers
 
             try
             {
-                foreach (UserContext cc in contexts.Keys)
+                foreach (UserContext other in contexts.Keys)
                 {
-                    if (context != null && cc != null && !cc.Equals(context))
+                    if (context != null && other != null && !other.Equals(context))
                     {
-                        if (context.DataFrame != null) cc.Send(context.DataFrame.ToString(), false, false);
+                        if (context.DataFrame != null) other.Send(context.DataFrame.ToString(), false, false);
                     }
                 }
             }

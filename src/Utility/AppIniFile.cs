@@ -120,9 +120,9 @@ namespace AC.Launcher.Utility
                 foreach (string key in keys)
                 {
 
-                    string tv = target.IniReadValue(section, key);
+                    string targetValue = target.IniReadValue(section, key);
 
-                    if (tv == "")
+                    if (targetValue == "")
                     {
                         target.IniWriteValue(section, key, source.IniReadValue(section, key));
                         added++;
@@ -132,7 +132,6 @@ namespace AC.Launcher.Utility
 
             }   // sections
 
-            source = null; target = null;
             return added;
         }
 

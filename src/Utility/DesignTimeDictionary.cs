@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 
@@ -15,12 +14,7 @@ namespace AC.Launcher.Utility
         {
             get
             {
-                string[] keys = inkey.Split('$');
-                string token = "";
-               
-                    token = keys[0];
-                    return token.Replace("\\n", "\n");
-
+                return inkey.Split('$')[0].Replace("\\n", "\n");
             }
             set
             {
@@ -34,7 +28,7 @@ namespace AC.Launcher.Utility
         {
             System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
             if (propertyChanged != null)
-                propertyChanged((object)this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+                propertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
         }
     }
 }

@@ -51,10 +51,8 @@ namespace AC.Launcher.Utility
                 // "Text$KEY" looks up KEY and uses Text as the fallback; without "$", "Play now"
                 // becomes key "PLAY_NOW".
                 var s = inkey.Split('$');
-                var key = "";
-                var txt = "";
-                txt = s[0];
-                key = s.Length > 1 ? s[1] : txt.Replace(" ", "_").ToUpperInvariant().Trim();
+                var txt = s[0];
+                var key = s.Length > 1 ? s[1] : txt.Replace(" ", "_").ToUpperInvariant().Trim();
                 if (!ContainsKey(key))
                 {
                     if (_writemode) _langini.IniWriteValue("STRINGS", key, txt);

@@ -49,11 +49,9 @@ namespace AC.Launcher.Utility
             long bufferSize = inputStream.Length < BufferSize ? inputStream.Length : BufferSize;
             byte[] buffer = new byte[bufferSize];
             int bytesRead = 0;
-            long bytesWritten = 0;
             while ((bytesRead = inputStream.Read(buffer, 0, buffer.Length)) != 0)
             {
                 outputStream.Write(buffer, 0, bytesRead);
-                bytesWritten += bufferSize;
             }
         }
     }
