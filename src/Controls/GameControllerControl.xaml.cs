@@ -1,296 +1,279 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Collections;
-using SlimDX;
-using SlimDX.DirectInput;
-using System.Globalization;
+using Microsoft.DirectX.DirectInput;
 
-namespace AC.Launcher.Controls
-{
+namespace AC.Launcher.Controls {
     /// <summary>
     /// Interaction logic for GameControllerControl.xaml
     /// </summary>
-    public partial class GameControllerControl : UserControl
-    {
+    public partial class GameControllerControl : UserControl {
+        private readonly string[] BeldelixAxis = { "x", "y", "z", "rx", "ry", "rz", "slider0", "slider1" };
+
         private JoystickState _currentstate;
-        private GamepadState _gamepadstate;
-        private Joystick _device;
-        private IList<DeviceObjectInstance> _deviceAxes;
-        private IList<DeviceObjectInstance> _deviceButtons;
-        private IList<DeviceObjectInstance> _devicePOV;
+
+        private Device _device;
+
+        private DeviceObjectList _deviceAxes;
+
+        private DeviceObjectList _deviceButtons;
+
+        private DeviceObjectList _devicePOV;
 
         public string DoiReport = "";
+        private bool initialized;
+
         public List<GameControllerAxisControl> ListAxes = new List<GameControllerAxisControl>();
+
         public List<GameControllerButtonControl> ListButtons = new List<GameControllerButtonControl>();
+
         public List<GameControllerPOVControl> ListPOVs = new List<GameControllerPOVControl>();
 
-        private bool initialized = false;
+        public delegate void ObjectEventHandler(object sender, ControllerEventArgs e);
 
-        /// <summary>
-        /// This order must match the Move calls in UpdateState: ListAxes[k] is driven by the k-th
-        /// state field.
-        /// </summary>
-        private readonly string[] BeldelixAxis = { "x", "y", "z", "rotationx", "rotationy", "rotationz", "slider0", "slider1" };
-
-        /// <summary>
-        /// Stores the gamepad state before InitializeComponent, so OnInitialized takes the ShowXbox
-        /// path; there is no device then.
-        /// </summary>
-        public GameControllerControl(GamepadState gpad)
-        {
-            _gamepadstate = gpad;
-            InitializeComponent();
-        }
-
-        public GameControllerControl(Joystick device)
-        {
-            // The device must be stored before InitializeComponent, because OnInitialized runs
-            // during it and reads _device.
+        public GameControllerControl(Device device) {
             _device = device;
-            _currentstate = device.GetCurrentState();
+            _currentstate = device.CurrentJoystickState;
             InitializeComponent();
 
-            // The panels start disabled and are enabled by item_ValueChanged when the first child
-            // object reports a change.
             ControllerInitialized = false;
         }
 
-        public bool ControllerInitialized
-        {
+        public bool ControllerInitialized {
             get { return initialized; }
-            set
-            {
-                // The setter switches both the controls panel and the overlay together, so they
-                // are always in the same state.
+            set {
                 ControlsPanel.IsEnabled = value;
                 InitOverlay.IsEnabled = value;
                 initialized = value;
             }
         }
 
-        public Joystick Device
-        {
+        public Device Device {
             get { return _device; }
             set { _device = value; }
         }
 
-        private int _index;
-
-        public int Index
-        {
-            get { return _index; }
-            set { _index = value; }
-        }
-
-        public delegate void ObjectEventHandler(object sender, ControllerEventArgs e);
+        /// <summary>
+        /// used to track the instance of the controller and assign proper guids to event args
+        /// </summary>
+        public int Index { get; set; }
 
         public event ObjectEventHandler ObjectChanged;
 
-        public void UpdateState(JoystickState _newstate)
-        {
-            // An IndexOutOfRangeException from a state array shorter than a list ends the update
-            // at that point, and the remaining controls keep their previous display.
-            try
-            {
-                // Buttons are matched by position, so ListButtons[j] shows GetButtons()[j], with
-                // pressed sent as 0x80 and released as 0.
-                for (int j = 0; j < ListButtons.Count; j++)
-                {
-                    GameControllerButtonControl gcb = ListButtons[j];
-                    if (gcb != null)
-                        gcb.Press(_newstate.GetButtons()[j] ? 0x80 : 0);
-                }
+        /// <summary>
+        /// Pushes a polled state into the child controls: buttons and hats by position in their
+        /// panels, axes by matching the control Name to a lowercased state key.
+        /// </summary>
+        public void UpdateState(JoystickState _newstate) {
+            // turn a joysticksate object into a useful dictionary
+            IDictionary<string, int> dictionarynewstate =
+                _newstate.GetType()
+                    .GetProperties()
+                    .Where(p => p.CanRead && p.PropertyType == typeof(int))
+                    .ToDictionary(p => p.Name.ToLower(), p => (int)p.GetValue(_newstate, null));
+            // These values come from arrays rather than int properties, so they are added by hand;
+            // Add throws if reflection already produced one of these keys.
+            dictionarynewstate.Add("slider0", _newstate.GetSlider()[0]);
+            dictionarynewstate.Add("slider1", _newstate.GetSlider()[1]);
+            dictionarynewstate.Add("pov1", _newstate.GetPointOfView()[0]);
+            dictionarynewstate.Add("pov2", _newstate.GetPointOfView()[1]);
+            dictionarynewstate.Add("pov3", _newstate.GetPointOfView()[2]);
+            dictionarynewstate.Add("pov4", _newstate.GetPointOfView()[3]);
 
-                // ShowObjects adds all eight axes whenever it adds any, so a non-empty list is
-                // indexed 0 to 7 here.
-                if (ListAxes.Count > 0)
-                {
-                    ListAxes[0].Move(_newstate.X);
-                    ListAxes[1].Move(_newstate.Y);
-                    ListAxes[2].Move(_newstate.Z);
-                    ListAxes[3].Move(_newstate.RotationX);
-                    ListAxes[4].Move(_newstate.RotationY);
-                    ListAxes[5].Move(_newstate.RotationZ);
-                    ListAxes[6].Move(_newstate.GetSliders()[0]);
-                    ListAxes[7].Move(_newstate.GetSliders()[1]);
-                }
-
-                // POVPanel holds exactly one child for each ListPOVs entry, so its count bounds
-                // both.
-                for (int i = 0; i < POVPanel.Children.Count; i++)
-                {
-                    GameControllerPOVControl gpc = ListPOVs[i];
-                    if (gpc != null)
-                        gpc.Press(_newstate.GetPointOfViewControllers()[i]);
+            // Child j is paired with button j of the state, so the panel order must match the
+            // order in which ShowObjects added the buttons.
+            for (int j = 0; j < ButtonPanel.Children.Count; j++) {
+                GameControllerButtonControl controlItem = (GameControllerButtonControl)ButtonPanel.Children[j];
+                if (controlItem != null) {
+                    controlItem.Press(_newstate.GetButtons()[j]);
                 }
             }
-            catch (IndexOutOfRangeException)
-            { }
+
+            // Each axis control is matched to a key such as "x" or "slider0", so control names
+            // must stay lowercase to match the lowercased property names.
+            for (int j = 0; j < AxisPanel.Children.Count; j++) {
+                GameControllerAxisControl controlItem = (GameControllerAxisControl)AxisPanel.Children[j];
+                if (controlItem != null) {
+                    foreach (KeyValuePair<string, int> v in dictionarynewstate) {
+                        if (controlItem.Name == v.Key) {
+                            controlItem.Move(v.Value);
+                        }
+                    }
+                }
+            }
+
+            // Hat j of the state drives child j of POVPanel, in the order ShowObjects added them.
+            for (int j = 0; j < POVPanel.Children.Count; j++) {
+                GameControllerPOVControl controlItem = (GameControllerPOVControl)POVPanel.Children[j];
+                if (controlItem != null) {
+                    controlItem.Press(_newstate.GetPointOfView()[j]);
+                }
+            }
+            // The object lists are enumerated again in later passes, so each is rewound here.
+            ResetEnumerators();
         }
 
         /// <summary>
-        /// The device objects and controls are built before base.OnInitialized raises the
-        /// Initialized event.
+        /// Offset is divided by 4, so a byte offset of 12 is reported as 3, which assumes 4-byte
+        /// fields.
         /// </summary>
-        protected override void OnInitialized(EventArgs e)
-        {
-            if (_device != null)
-            {
-                lbl_DeviceName.Content = _device.Information.InstanceName;
-                _currentstate = _device.GetCurrentState();
-                _deviceButtons = _device.GetObjects(ObjectDeviceType.Button);
-                _devicePOV = _device.GetObjects(ObjectDeviceType.PointOfViewController);
-                _deviceAxes = _device.GetObjects(ObjectDeviceType.Axis);
-            }
-            if (_gamepadstate == null)
-                ShowObjects();
-            else
-                ShowXbox();
-
-            base.OnInitialized(e);
-        }
-
-        private string GetDoiData(DeviceObjectInstance instance, int index, int kindex, string extra)
-        {
-            StringBuilder sb = new StringBuilder();
-            // Offset is divided by 4, so an offset of 8 prints as 2.
+        private string GetDoiData(DeviceObjectInstance instance, int index, int kindex, string extra) {
+            var sb = new StringBuilder();
             sb.AppendLine("\t\t" + index + "(" + kindex + ") \tName: " + instance.Name + " [ " + extra + " ]");
-            sb.AppendLine("\t\t" + index + "\tOffset: " + instance.Offset / 4);
-            // The cast prints the UsageHID enum name when one matches, otherwise the bare number.
+            sb.AppendLine("\t\t" + index + "\tOffset: " + (instance.Offset / 4));
+            // Shows the raw usage number next to its UsageHID name; a number with no member of
+            // that name prints as the number.
             sb.AppendLine("\t\t" + index + "\tUsage: " + instance.Usage + " / " + (UsageHID)instance.Usage);
             sb.AppendLine("\t\t" + index + "\tUsagePage: " + instance.UsagePage);
             sb.AppendLine();
+
             return sb.ToString();
         }
 
-        /// <summary>
-        /// This is the report overload used for buttons and POVs; it has no extra text and no
-        /// offset line.
-        /// </summary>
-        private string GetDoiData(DeviceObjectInstance instance, int index, int kindex)
-        {
-            StringBuilder sb = new StringBuilder();
+        private string GetDoiData(DeviceObjectInstance instance, int index, int kindex) {
+            var sb = new StringBuilder();
             sb.AppendLine("\t\t" + index + "(" + kindex + ") \tName: " + instance.Name);
             sb.AppendLine("\t\t" + index + "\tUsage: " + instance.Usage + " / " + (UsageHID)instance.Usage);
             sb.AppendLine("\t\t" + index + "\tUsagePage: " + instance.UsagePage);
             sb.AppendLine();
+
             return sb.ToString();
         }
 
         /// <summary>
-        /// Every child change is stamped with this device's Index before it is forwarded, so
-        /// listeners can tell devices apart.
+        /// Tags the event with this controller's Index before passing it on; the first change also
+        /// enables the panel.
         /// </summary>
-        private void item_ValueChanged(object sender, ControllerEventArgs e)
-        {
+        private void item_ValueChanged(object sender, ControllerEventArgs e) {
             e.DeviceIndex = Index;
             ControllerInitialized = true;
             OnObjectChanged(sender, e);
         }
 
-        private void OnObjectChanged(object sender, ControllerEventArgs e)
-        {
-            if (ObjectChanged != null)
+        private void OnObjectChanged(object sender, ControllerEventArgs e) {
+            if (ObjectChanged != null) {
                 ObjectChanged(sender, e);
+            }
+        }
+
+        private void ResetEnumerators() {
+            _deviceButtons.Reset();
+            _deviceAxes.Reset();
+            _devicePOV.Reset();
         }
 
         /// <summary>
-        /// Adds one axis labelled "0" with no ValueChanged handler, so it never raises
-        /// ObjectChanged.
+        /// Builds the child controls and the text report stored in DoiReport.
         /// </summary>
-        private void ShowXbox()
-        {
-            GameControllerAxisControl axisLT = new GameControllerAxisControl("0") { Name = "LT" };
-            ListAxes.Add(axisLT);
-            AxisPanel.Children.Add(axisLT);
-        }
+        private void ShowObjects() {
+            IDictionary<string, int> dictionarydevicestate = StateDictionary(_currentstate);
+            string doireport = "\tAxes\n";
+            int count = 0;
 
-        private void ShowObjects()
-        {
-            string log = "\tAxes available: " + _deviceAxes.Count;
-            int j = 0;
-            if (_deviceAxes.Count > 0)
-            {
-                // Eight axis controls are created whenever at least one axis exists, whatever the
-                // actual count. Labels run 1 to 8, while Index runs 0 to 7.
-                for (int i = 0; i < 8; i++)
-                {
-                    GameControllerAxisControl item = new GameControllerAxisControl((i + 1).ToString())
-                    {
+            // Needs more than one absolute axis; in that case all eight fixed axes are shown
+            // whatever the device reports, otherwise none are.
+            if (_deviceAxes.Count > 1) {
+                for (int i = 0; i < 8; i++) {
+                    // Labels are 1-based ("1".."8") while Name and Index stay 0-based.
+                    var item = new GameControllerAxisControl((i + 1).ToString()) {
                         ParentDevice = this,
-                        ParentDeviceGuid = _device.Information.InstanceGuid,
-                        ParentDeviceName = _device.Information.InstanceName,
-                        ParentProductGuid = _device.Information.ProductGuid,
+                        ParentDeviceGuid = _device.DeviceInformation.InstanceGuid,
+                        ParentDeviceName = _device.DeviceInformation.InstanceName,
+                        ParentProductGuid = _device.DeviceInformation.ProductGuid,
                         Name = BeldelixAxis[i],
                         Index = i,
-                        BeldelixAxisOrder = i
+                        BeldelixAxisOrder = i,
                     };
                     item.ValueChanged += item_ValueChanged;
-
                     AxisPanel.Children.Add(item);
                     ListAxes.Add(item);
                 }
+                doireport += "\t mmm - we like axes; chop, chop\n";
             }
 
-            foreach (DeviceObjectInstance doi in _deviceAxes)
-            {
-                log += GetDoiData(doi, j, 0, doi.Name);
-                j++;
-            }
+            doireport += "\n\tButtons\n";
 
-            log += "\n\tButtons\n";
-            j = 0;
-            foreach (DeviceObjectInstance doi in _deviceButtons)
-            {
-                // Labels are one-based and formatted with en-US, while Name and Index stay
-                // zero-based.
-                GameControllerButtonControl btn = new GameControllerButtonControl((j + 1).ToString(CultureInfo.CreateSpecificCulture("en-US")))
-                {
+            count = 0;
+            // Buttons are numbered in enumeration order, which UpdateState relies on when it
+            // indexes GetButtons by panel position.
+            foreach (DeviceObjectInstance instance in _deviceButtons) {
+                var item2 = new GameControllerButtonControl((count + 1).ToString()) {
                     ParentDevice = this,
-                    ParentDeviceGuid = _device.Information.InstanceGuid,
-                    ParentDeviceName = _device.Information.InstanceName,
-                    ParentProductGuid = _device.Information.ProductGuid,
+                    ParentDeviceGuid = _device.DeviceInformation.InstanceGuid,
+                    ParentDeviceName = _device.DeviceInformation.InstanceName,
+                    ParentProductGuid = _device.DeviceInformation.ProductGuid,
                     Width = 32,
                     Height = 32,
-                    Name = "button" + j,
-                    Index = j
+                    Name = "button" + count,
+                    Index = count,
                 };
-                ButtonPanel.Children.Add(btn);
-                ListButtons.Add(btn);
-                btn.ValueChanged += item_ValueChanged;
-
-                log += GetDoiData(doi, j, 0);
-                j++;
+                ButtonPanel.Children.Add(item2);
+                ListButtons.Add(item2);
+                item2.ValueChanged += item_ValueChanged;
+                doireport += GetDoiData(instance, count, 0);
+                count++;
             }
 
-            log += "\n\tPOVs\n";
-            j = 0;
-            foreach (DeviceObjectInstance doi in _devicePOV)
-            {
-                GameControllerPOVControl pov = new GameControllerPOVControl((j + 1).ToString())
-                {
+            doireport += "\n\tPOVs\n";
+
+            count = 0;
+            foreach (DeviceObjectInstance instance in _devicePOV) {
+                var povitem = new GameControllerPOVControl((count + 1).ToString()) {
                     ParentDevice = this,
-                    ParentDeviceGuid = _device.Information.InstanceGuid,
-                    ParentDeviceName = _device.Information.InstanceName,
-                    ParentProductGuid = _device.Information.ProductGuid,
-                    Name = "pov" + j,
-                    Index = j
+                    ParentDeviceGuid = _device.DeviceInformation.InstanceGuid,
+                    ParentDeviceName = _device.DeviceInformation.InstanceName,
+                    ParentProductGuid = _device.DeviceInformation.ProductGuid,
+                    Name = "pov" + count,
+                    Index = count,
                 };
-                POVPanel.Children.Add(pov);
-                ListPOVs.Add(pov);
-                pov.ValueChanged += item_ValueChanged;
-                log += GetDoiData(doi, j, 0);
-                j++;
+                POVPanel.Children.Add(povitem);
+                ListPOVs.Add(povitem);
+                povitem.ValueChanged += item_ValueChanged;
+                doireport += GetDoiData(instance, count, 0);
+                count++;
             }
+            doireport += "\n";
+            DoiReport = doireport;
+            ResetEnumerators();
+        }
 
-            log += "\n";
+        /// <summary>
+        /// The device object lists are fetched here before ShowObjects runs, because it enumerates
+        /// them; they are fetched before base.OnInitialized raises Initialized.
+        /// </summary>
+        protected override void OnInitialized(EventArgs e) {
+            lbl_DeviceName.Content = _device.DeviceInformation.InstanceName;
+            _currentstate = _device.CurrentJoystickState;
 
-            // The report is only set here, so on the gamepad path it stays "".
-            DoiReport = log;
+            _deviceButtons = _device.GetObjects(DeviceObjectTypeFlags.Button);
+            _devicePOV = _device.GetObjects(DeviceObjectTypeFlags.PointOfView);
+            _deviceAxes = _device.GetObjects(DeviceObjectTypeFlags.AbsoluteAxis);
+
+            ShowObjects();
+
+            base.OnInitialized(e);
+        }
+
+        private IDictionary<string, int> StateDictionary(JoystickState _newstate) {
+            // turn a joysticksate object into a useful dictionary
+            IDictionary<string, int> dictionarydevicestate =
+                _newstate.GetType()
+                    .GetProperties()
+                    .Where(p => p.CanRead && p.PropertyType == typeof(int))
+                    .ToDictionary(p => p.Name.ToLower(), p => (int)p.GetValue(_newstate, null));
+            dictionarydevicestate.Add("slider0", _newstate.GetSlider()[0]);
+            dictionarydevicestate.Add("slider1", _newstate.GetSlider()[1]);
+            dictionarydevicestate.Add("pov1", _newstate.GetPointOfView()[0]);
+            dictionarydevicestate.Add("pov2", _newstate.GetPointOfView()[1]);
+            dictionarydevicestate.Add("pov3", _newstate.GetPointOfView()[2]);
+            dictionarydevicestate.Add("pov4", _newstate.GetPointOfView()[3]);
+
+            return dictionarydevicestate;
         }
     }
 }
