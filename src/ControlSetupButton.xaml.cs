@@ -1,7 +1,4 @@
-using AC.Launcher.Controls;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace AC.Launcher {
     /// <summary>

@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace AC.Launcher.Controls
 {
     /// <summary>

@@ -1,10 +1,8 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 
 namespace AC.Launcher.Controls
 {
@@ -40,17 +38,17 @@ namespace AC.Launcher.Controls
         {
             if (AssignedTo != null)
             {
-                foreach (ControllerAssignmentBox doa in AssignedTo)
+                foreach (ControllerAssignmentBox box in AssignedTo)
                 {
                     // A box now bound to a different input is unbound here. The method returns
                     // right after Remove because continuing a foreach over a modified List throws.
                     // Later boxes are skipped until the next call.
-                    if (doa.AssignedDeviceObject == null || !doa.AssignedDeviceObject.Equals(this))
+                    if (box.AssignedDeviceObject == null || !box.AssignedDeviceObject.Equals(this))
                     {
-                        AssignedTo.Remove(doa);
+                        AssignedTo.Remove(box);
                         return;
                     }
-                    doa.UpdateActivityMarker(newvalue);
+                    box.UpdateActivityMarker(newvalue);
                 }
             }
         }
@@ -71,14 +69,14 @@ namespace AC.Launcher.Controls
         {
             get
             {
-                return _kunosaxisorder;
+                return _beldelixAxisOrder;
             }
             set
             {
                 // -1 (the initial value) hides the element, and Hidden still keeps its layout
                 // space.
                 Visibility = value == -1 ? Visibility.Hidden : Visibility.Visible;
-                _kunosaxisorder = value;
+                _beldelixAxisOrder = value;
       
             }
         }
@@ -106,7 +104,7 @@ namespace AC.Launcher.Controls
 
         public string ParentDeviceName { get; set; }
 
-        private int _kunosaxisorder = -1;
+        private int _beldelixAxisOrder = -1;
 
         public short LargeTicks
         {
@@ -137,10 +135,10 @@ namespace AC.Launcher.Controls
             e.Timestamp = DateTime.Now;
             // Ticks stops at 3.
             if (_ticks < 3) _ticks++;
-            int tv = Math.Abs(e.NewValue - e.OldValue);
+            int movement = Math.Abs(e.NewValue - e.OldValue);
             // Sums absolute movement, e.g. 10→15→12 adds 5+3=8. Every 20th event clears the sum
             // after adding, so that event's movement is dropped.
-            ValueInPeriod += tv;
+            ValueInPeriod += movement;
             _largeticks++;
             if (_largeticks == 20)
             {

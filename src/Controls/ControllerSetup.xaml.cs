@@ -217,7 +217,6 @@ namespace AC.Launcher.Controls
         /// </summary>
         private static void InvertFFChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var controllerSetup = (ControllerSetup) d;
             var gain = ControlsIni.IniReadValue("STEER", "FF_GAIN");
 
             ControlsIni.IniWriteValue("STEER", "FF_GAIN",
@@ -227,7 +226,6 @@ namespace AC.Launcher.Controls
         private static void ShifterEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (_loadingsavefile) return;
-            var controllerSetup = (ControllerSetup) d;
             ControlsIni.IniWriteValue("SHIFTER", "ACTIVE", (bool) e.NewValue ? "1" : "0");
         }
 
@@ -370,10 +368,6 @@ namespace AC.Launcher.Controls
             // match the ini's dot format.
             Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator = ".";
             if (!Directory.Exists(_storefolder)) Directory.CreateDirectory(_storefolder);
-
-            Initialized += (sender, args) =>
-            {
-            };
 
             KeyDown += ControllerSetupKeyDown;
 
@@ -690,8 +684,8 @@ namespace AC.Launcher.Controls
                     // MapVirtualKey with map type 2 converts a virtual key to its unshifted
                     // character. This is used to label Oem* keys, whose enum names are not
                     // readable.
-                    int char1 = MapVirtualKey((uint) pressedkey, 2);
-                    var chartext = Convert.ToChar(char1).ToString();
+                    int character = MapVirtualKey((uint) pressedkey, 2);
+                    var chartext = Convert.ToChar(character).ToString();
                     var name = e.Key.ToString();
                     // Digit keys are named D0..D9; trimming 'D' from names shorter than 3
                     // characters shows "1" instead of "D1".
@@ -806,7 +800,7 @@ namespace AC.Launcher.Controls
                                 device.Unacquire();
                                 _deviceErrorCount = 0;
                             }
-                            catch (Microsoft.DirectX.DirectInput.OtherApplicationHasPriorityException hasprio)
+                            catch (OtherApplicationHasPriorityException hasprio)
                             {
                                 _deviceErrorCount++;
                                 Trace.WriteLine("Controller error while setting actuators off: other app has priority - " + hasprio.ErrorString);
@@ -833,7 +827,7 @@ namespace AC.Launcher.Controls
                             device.Poll();
                             _deviceErrorCount = 0;
                         }
-                        catch (Microsoft.DirectX.DirectInput.OtherApplicationHasPriorityException hasprio)
+                        catch (OtherApplicationHasPriorityException hasprio)
                         {
                             _deviceErrorCount++;
                             device.SetCooperativeLevel(new WindowInteropHelper(_parentWindow).Handle,
@@ -1091,16 +1085,16 @@ namespace AC.Launcher.Controls
         /// </summary>
         private void LoadKeyboardAssignments()
         {
-            var kbasgmts = _assignmentBoxes.FindAll(d => d.IniSection == "KEYBOARD");
-            foreach (var keybox in kbasgmts)
+            var keyboardBoxes = _assignmentBoxes.FindAll(d => d.IniSection == "KEYBOARD");
+            foreach (var keybox in keyboardBoxes)
             {
                 var hexval = ControlsIni.IniReadValue(keybox.IniSection, keybox.IniKey).Trim();
                 var hexvalstr = hexval.Replace("0x", "");
                 var pressedkey = 0;
                 int.TryParse(hexvalstr, NumberStyles.HexNumber, new CultureInfo("en-US"), out pressedkey);
                 var keyname = KeyInterop.KeyFromVirtualKey(pressedkey);
-                var char1 = MapVirtualKey((uint) pressedkey, 2);
-                var chartext = Convert.ToChar(char1).ToString();
+                var character = MapVirtualKey((uint) pressedkey, 2);
+                var chartext = Convert.ToChar(character).ToString();
                 var name = keyname.ToString();
                 if (name.Length < 3) name = name.TrimStart('D');
                 keybox.DeviceObject = name.Contains("Oem") ? chartext : name;
@@ -1134,11 +1128,9 @@ namespace AC.Launcher.Controls
 
             var foundctrls = new List<string>();
 
-            foreach (var ctrl in currentcontrollers)
+            foreach (var ctrlname in currentcontrollers)
             {
-                var ctrlname = ctrl;
-
-                var foundinsectors = false;
+                var foundinsections = false;
                 // "CON3" yields "3", compared to each section's JOY value.
                 var ctrlindex = ctrlname.Replace("CON", "");
                 var foundcontroller = ControlsIni.IniReadValue("CONTROLLERS", ctrlname);
@@ -1147,14 +1139,14 @@ namespace AC.Launcher.Controls
                 {
                     var currentctrl = ControlsIni.IniReadValue(category, "JOY");
                     var found = currentctrl == ctrlindex;
-                    if (!foundinsectors) foundinsectors = found;
+                    if (!foundinsections) foundinsections = found;
                     foreach (var assignment in _assignmentBoxes)
                     {
                         if (assignment.IniSection != category || !found) continue;
                         assignment.DeviceName = foundcontroller;
                     }
                 }
-                if (foundinsectors) foundctrls.Add(ctrlname);
+                if (foundinsections) foundctrls.Add(ctrlname);
             }
 
             #endregion
@@ -1163,20 +1155,16 @@ namespace AC.Launcher.Controls
 
             if (foundctrls.Count > 0)
             {
-                foreach (var ctrl in foundctrls)
+                foreach (var ctrlname in foundctrls)
                 {
-                    var ctrlname = ctrl;
-
                     var ctrlindex = ctrlname.Replace("CON", "");
                     var controllerName = ControlsIni.IniReadValue("CONTROLLERS", ctrlname);
-                    var foundcontroller = _gameControllers.Find(d => d.Device.DeviceInformation.InstanceName == controllerName);
-                    var gameController = foundcontroller;
+                    var gameController = _gameControllers.Find(d => d.Device.DeviceInformation.InstanceName == controllerName);
                     if (gameController == null)
                         errormsg += controllerName + " not connected.\n\n";
                     else
                     {
-                        var indexposition = gameController.Index;
-                        var currentctrl = indexposition.ToString();
+                        var currentctrl = gameController.Index.ToString();
                         if (currentctrl == ctrlindex)
                         {
                             // Suppresses ini writes from the property setters while stored values
@@ -1521,7 +1509,7 @@ namespace AC.Launcher.Controls
             var s = (Slider) sender;
             s.Tag = false;
             // The old value of 0 is never read; only NewValue matters to the handlers.
-            var trick = new RoutedPropertyChangedEventArgs<double>(0, s.Value);
+            var finalValue = new RoutedPropertyChangedEventArgs<double>(0, s.Value);
 
             var action = new Dictionary<string, Action<object, RoutedPropertyChangedEventArgs<double>>>()
             {
@@ -1539,7 +1527,7 @@ namespace AC.Launcher.Controls
             };
             // Dispatch is by x:Name, so a slider added with these drag handlers needs an entry
             // here, otherwise the lookup throws.
-            action[s.Name]((object) sender, trick);
+            action[s.Name](sender, finalValue);
         }
 
         private void KeyboardSteeringReturnRateChanged(object sender,
@@ -1635,8 +1623,8 @@ namespace AC.Launcher.Controls
                 for (int i = 12; i < 241; i += 12)
                 {
                     seg += 0.05;
-                    var trick = Math.Pow(seg, v)*30;
-                    geometryContext.LineTo(new Point(i, -trick), true, true);
+                    var height = Math.Pow(seg, v)*30;
+                    geometryContext.LineTo(new Point(i, -height), true, true);
                 }
             }
 

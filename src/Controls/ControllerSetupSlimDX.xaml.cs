@@ -152,7 +152,6 @@ namespace AC.Launcher.Controls
 
         private static void InvertFFChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var parent = (ControllerSetupSlimDX)d;
             var value = ControlsIni.IniReadValue("STEER", "FF_GAIN");
 
             // Strips every minus sign and adds one when inverting: "0.8" becomes "-0.8" and back.
@@ -578,7 +577,6 @@ namespace AC.Launcher.Controls
                 return;
             }
 
-            var parent = (ControllerSetupSlimDX)d;
             ControlsIni.IniWriteValue("SHIFTER", "ACTIVE", (bool)e.NewValue ? "1" : "0");
         }
 
@@ -1517,11 +1515,11 @@ namespace AC.Launcher.Controls
             max = ControlsIni.IniReadDouble(section, "MAX");
             min = ControlsIni.IniReadDouble(section, "MIN");
 
-            var v1 = (max > min) ? 1 : -1;
-            var v2 = (max > min) ? -1 : 1;
+            var maxMul = (max > min) ? 1 : -1;
+            var minMul = (max > min) ? -1 : 1;
 
-            slider.UpperValue = ACUtility.ReMapValue(max, v2, v1, 0.0, 100.0);
-            slider.LowerValue = ACUtility.ReMapValue(min, v2, v1, 0.0, 100.0);
+            slider.UpperValue = ACUtility.ReMapValue(max, minMul, maxMul, 0.0, 100.0);
+            slider.LowerValue = ACUtility.ReMapValue(min, minMul, maxMul, 0.0, 100.0);
         }
 
         private void LimitsThrottleValueChanged(object sender, EventArgs eventArgs)
@@ -2339,12 +2337,12 @@ namespace AC.Launcher.Controls
                     for (var i = 0; i < activebuttons.Length; i++)
                     {
                         var button = activebuttons[i];
-                        var kbt2 = _xboxpad.VKMap(button);
-                        var splitbutton = kbt2.Split(',');
+                        var mapped = _xboxpad.VKMap(button);
+                        var splitbutton = mapped.Split(',');
 
-                        kbt2 = splitbutton[0];
+                        mapped = splitbutton[0];
 
-                        activebuttons[i] = kbt2;
+                        activebuttons[i] = mapped;
                     }
 
                     _assignmentBoxes.FindAll(d => (d.IniSection == "X360" || (d.IniKey == "XBOXBUTTON")))

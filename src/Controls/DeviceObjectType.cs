@@ -1,5 +1,4 @@
 using System;
-using Microsoft.DirectX.DirectInput;
 
 namespace AC.Launcher.Controls
 {
@@ -11,29 +10,17 @@ namespace AC.Launcher.Controls
     {
         None = 0,
 
-        //
-        // Summary:
-        //     Axis type.
+        /// <summary>Axis type.</summary>
         Axis = 2,
-        //
-        // Summary:
-        //     Button type.
+        /// <summary>Button type.</summary>
         Button = 4,
-        //
-        // Summary:
-        //     POV type.
+        /// <summary>POV type.</summary>
         POV = 8,
-        //
-        // Summary:
-        //     Key type.
+        /// <summary>Key type.</summary>
         Key = 22,
-        //
-        // Summary:
-        //     Any type.
+        /// <summary>Any type.</summary>
         Any = 50,
-        //
-        // Summary:
-        //     A button of an Xbox controller, read without a device object.
+        /// <summary>A button of an Xbox controller, read without a device object.</summary>
         XboxButton = 64,
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
@@ -21,12 +20,12 @@ namespace AC.Launcher.Controls
             this.InitializeComponent();
             Marker.Margin = new Thickness(88.00134279392789, 0, 0, 0);
             AxisNumber.Content = axisnumber;
-            ControlType = AC.Launcher.Controls.DeviceObjectType.Axis;
+            ControlType = DeviceObjectType.Axis;
         }
         public void Move(int newvalue)
         {
             Storyboard moveStory = new Storyboard();
-            System.Windows.Media.Animation.ColorAnimation GutterHighlight = new System.Windows.Media.Animation.ColorAnimation();
+            ColorAnimation gutterHighlight = new ColorAnimation();
 
             // An unchanged value raises no event and only fades the gutter to ACRed, and only if
             // it is not already that color.
@@ -34,14 +33,14 @@ namespace AC.Launcher.Controls
             {
                 // The cast relies on Gutter.Background being a SolidColorBrush, as the XAML sets
                 // it.
-                if (((System.Windows.Media.SolidColorBrush)Gutter.Background).Color != this.ACRed)
+                if (((SolidColorBrush)Gutter.Background).Color != this.ACRed)
                 {
-                    GutterHighlight.To = this.ACRed;
-                    GutterHighlight.Duration = TimeSpan.FromSeconds(0.25);
+                    gutterHighlight.To = this.ACRed;
+                    gutterHighlight.Duration = TimeSpan.FromSeconds(0.25);
 
-                    Storyboard.SetTarget(GutterHighlight, Gutter);
-                    Storyboard.SetTargetProperty(GutterHighlight, new PropertyPath("Background.Color"));
-                    moveStory.Children.Add(GutterHighlight);
+                    Storyboard.SetTarget(gutterHighlight, Gutter);
+                    Storyboard.SetTargetProperty(gutterHighlight, new PropertyPath("Background.Color"));
+                    moveStory.Children.Add(gutterHighlight);
                     moveStory.Begin();
                 }
             }
@@ -52,24 +51,24 @@ namespace AC.Launcher.Controls
                     // Raised before CurrentValue is updated, so OldValue carries the previous
                     // reading.
                     OnValueChanged(new ControllerEventArgs() { NewValue = newvalue, OldValue = CurrentValue, ObjectType = DeviceObjectType.Axis, ObjectName = this.Name, DeviceObjectIndex = this.Index });
-                    GutterHighlight.To = Color.FromArgb(255, 255, 128, 0);
-                    GutterHighlight.Duration = TimeSpan.FromSeconds(0.5);
+                    gutterHighlight.To = Color.FromArgb(255, 255, 128, 0);
+                    gutterHighlight.Duration = TimeSpan.FromSeconds(0.5);
                     CurrentValue = newvalue;
                 }
-                Storyboard.SetTarget(GutterHighlight, Gutter);
-                Storyboard.SetTargetProperty(GutterHighlight, new PropertyPath("Background.Color"));
+                Storyboard.SetTarget(gutterHighlight, Gutter);
+                Storyboard.SetTargetProperty(gutterHighlight, new PropertyPath("Background.Color"));
 
-                System.Windows.Media.Animation.ThicknessAnimation markMoveAnimation = new System.Windows.Media.Animation.ThicknessAnimation();
+                ThicknessAnimation markMoveAnimation = new ThicknessAnimation();
                 // The margin grows linearly with the value: 32768 gives about 88.0 and 65535 about
                 // 176.0.
-                markMoveAnimation.To = new Thickness(((double)newvalue * 0.0026855878538186), 0, 0, 0);
+                markMoveAnimation.To = new Thickness(newvalue * 0.0026855878538186, 0, 0, 0);
                 markMoveAnimation.BeginTime = TimeSpan.FromSeconds(0.0);
                 markMoveAnimation.Duration = TimeSpan.FromSeconds(0.05);
                 Storyboard.SetTarget(markMoveAnimation, Marker);
                 Storyboard.SetTargetProperty(markMoveAnimation, new PropertyPath(FrameworkElement.MarginProperty));
 
                 moveStory.Children.Add(markMoveAnimation);
-                moveStory.Children.Add(GutterHighlight);
+                moveStory.Children.Add(gutterHighlight);
                 moveStory.Begin();
             }
         }
@@ -81,13 +80,13 @@ namespace AC.Launcher.Controls
             if (_indicating != active)
             {
                 Storyboard moveStory = new Storyboard();
-                System.Windows.Media.Animation.ColorAnimation GutterHighlight = new System.Windows.Media.Animation.ColorAnimation();
-                GutterHighlight.To = active ? Colors.White : Colors.Transparent;
-                GutterHighlight.Duration = TimeSpan.FromSeconds(0.25);
+                ColorAnimation gutterHighlight = new ColorAnimation();
+                gutterHighlight.To = active ? Colors.White : Colors.Transparent;
+                gutterHighlight.Duration = TimeSpan.FromSeconds(0.25);
 
-                Storyboard.SetTarget(GutterHighlight, Gutter);
-                Storyboard.SetTargetProperty(GutterHighlight, new PropertyPath("BorderBrush.Color"));
-                moveStory.Children.Add(GutterHighlight);
+                Storyboard.SetTarget(gutterHighlight, Gutter);
+                Storyboard.SetTargetProperty(gutterHighlight, new PropertyPath("BorderBrush.Color"));
+                moveStory.Children.Add(gutterHighlight);
                 moveStory.Begin();
                 _indicating = active;
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
@@ -14,13 +13,13 @@ namespace AC.Launcher.Controls
         public GameControllerButtonControl()
         {
             this.InitializeComponent();
-            ControlType = AC.Launcher.Controls.DeviceObjectType.Button;
+            ControlType = DeviceObjectType.Button;
         }
         public GameControllerButtonControl(string label)
         {
             this.InitializeComponent();
             ButtonNumber.Content = label;
-            ControlType = AC.Launcher.Controls.DeviceObjectType.Button;
+            ControlType = DeviceObjectType.Button;
         }
 
         /// <summary>
@@ -31,8 +30,8 @@ namespace AC.Launcher.Controls
         {
             if (pressed == CurrentValue) return;
 
-            System.Windows.Media.Animation.ColorAnimation backgroundswap = new System.Windows.Media.Animation.ColorAnimation();
-            System.Windows.Media.Animation.ColorAnimation labelcolorswap = new System.Windows.Media.Animation.ColorAnimation();
+            ColorAnimation backgroundswap = new ColorAnimation();
+            ColorAnimation labelcolorswap = new ColorAnimation();
 
             Brush backgroundColor = ACRedBrush;
             Brush activityColor = Brushes.White;

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text;
-using System.Windows;
-using System.Windows.Automation;
 using System.Windows.Controls;
 using Microsoft.DirectX.DirectInput;
 
@@ -69,28 +66,28 @@ namespace AC.Launcher.Controls {
         /// Pushes a polled state into the child controls: buttons and hats by position in their
         /// panels, axes by matching the control Name to a lowercased state key.
         /// </summary>
-        public void UpdateState(JoystickState _newstate) {
+        public void UpdateState(JoystickState newstate) {
             // turn a joysticksate object into a useful dictionary
             IDictionary<string, int> dictionarynewstate =
-                _newstate.GetType()
+                newstate.GetType()
                     .GetProperties()
                     .Where(p => p.CanRead && p.PropertyType == typeof(int))
-                    .ToDictionary(p => p.Name.ToLower(), p => (int)p.GetValue(_newstate, null));
+                    .ToDictionary(p => p.Name.ToLower(), p => (int)p.GetValue(newstate, null));
             // These values come from arrays rather than int properties, so they are added by hand;
             // Add throws if reflection already produced one of these keys.
-            dictionarynewstate.Add("slider0", _newstate.GetSlider()[0]);
-            dictionarynewstate.Add("slider1", _newstate.GetSlider()[1]);
-            dictionarynewstate.Add("pov1", _newstate.GetPointOfView()[0]);
-            dictionarynewstate.Add("pov2", _newstate.GetPointOfView()[1]);
-            dictionarynewstate.Add("pov3", _newstate.GetPointOfView()[2]);
-            dictionarynewstate.Add("pov4", _newstate.GetPointOfView()[3]);
+            dictionarynewstate.Add("slider0", newstate.GetSlider()[0]);
+            dictionarynewstate.Add("slider1", newstate.GetSlider()[1]);
+            dictionarynewstate.Add("pov1", newstate.GetPointOfView()[0]);
+            dictionarynewstate.Add("pov2", newstate.GetPointOfView()[1]);
+            dictionarynewstate.Add("pov3", newstate.GetPointOfView()[2]);
+            dictionarynewstate.Add("pov4", newstate.GetPointOfView()[3]);
 
             // Child j is paired with button j of the state, so the panel order must match the
             // order in which ShowObjects added the buttons.
             for (int j = 0; j < ButtonPanel.Children.Count; j++) {
                 GameControllerButtonControl controlItem = (GameControllerButtonControl)ButtonPanel.Children[j];
                 if (controlItem != null) {
-                    controlItem.Press(_newstate.GetButtons()[j]);
+                    controlItem.Press(newstate.GetButtons()[j]);
                 }
             }
 
@@ -111,7 +108,7 @@ namespace AC.Launcher.Controls {
             for (int j = 0; j < POVPanel.Children.Count; j++) {
                 GameControllerPOVControl controlItem = (GameControllerPOVControl)POVPanel.Children[j];
                 if (controlItem != null) {
-                    controlItem.Press(_newstate.GetPointOfView()[j]);
+                    controlItem.Press(newstate.GetPointOfView()[j]);
                 }
             }
             // The object lists are enumerated again in later passes, so each is rewound here.
@@ -171,7 +168,6 @@ namespace AC.Launcher.Controls {
         /// Builds the child controls and the text report stored in DoiReport.
         /// </summary>
         private void ShowObjects() {
-            IDictionary<string, int> dictionarydevicestate = StateDictionary(_currentstate);
             string doireport = "\tAxes\n";
             int count = 0;
 
@@ -202,7 +198,7 @@ namespace AC.Launcher.Controls {
             // Buttons are numbered in enumeration order, which UpdateState relies on when it
             // indexes GetButtons by panel position.
             foreach (DeviceObjectInstance instance in _deviceButtons) {
-                var item2 = new GameControllerButtonControl((count + 1).ToString()) {
+                var buttonItem = new GameControllerButtonControl((count + 1).ToString()) {
                     ParentDevice = this,
                     ParentDeviceGuid = _device.DeviceInformation.InstanceGuid,
                     ParentDeviceName = _device.DeviceInformation.InstanceName,
@@ -212,9 +208,9 @@ namespace AC.Launcher.Controls {
                     Name = "button" + count,
                     Index = count,
                 };
-                ButtonPanel.Children.Add(item2);
-                ListButtons.Add(item2);
-                item2.ValueChanged += item_ValueChanged;
+                ButtonPanel.Children.Add(buttonItem);
+                ListButtons.Add(buttonItem);
+                buttonItem.ValueChanged += item_ValueChanged;
                 doireport += GetDoiData(instance, count, 0);
                 count++;
             }
@@ -259,19 +255,19 @@ namespace AC.Launcher.Controls {
             base.OnInitialized(e);
         }
 
-        private IDictionary<string, int> StateDictionary(JoystickState _newstate) {
+        private IDictionary<string, int> StateDictionary(JoystickState newstate) {
             // turn a joysticksate object into a useful dictionary
             IDictionary<string, int> dictionarydevicestate =
-                _newstate.GetType()
+                newstate.GetType()
                     .GetProperties()
                     .Where(p => p.CanRead && p.PropertyType == typeof(int))
-                    .ToDictionary(p => p.Name.ToLower(), p => (int)p.GetValue(_newstate, null));
-            dictionarydevicestate.Add("slider0", _newstate.GetSlider()[0]);
-            dictionarydevicestate.Add("slider1", _newstate.GetSlider()[1]);
-            dictionarydevicestate.Add("pov1", _newstate.GetPointOfView()[0]);
-            dictionarydevicestate.Add("pov2", _newstate.GetPointOfView()[1]);
-            dictionarydevicestate.Add("pov3", _newstate.GetPointOfView()[2]);
-            dictionarydevicestate.Add("pov4", _newstate.GetPointOfView()[3]);
+                    .ToDictionary(p => p.Name.ToLower(), p => (int)p.GetValue(newstate, null));
+            dictionarydevicestate.Add("slider0", newstate.GetSlider()[0]);
+            dictionarydevicestate.Add("slider1", newstate.GetSlider()[1]);
+            dictionarydevicestate.Add("pov1", newstate.GetPointOfView()[0]);
+            dictionarydevicestate.Add("pov2", newstate.GetPointOfView()[1]);
+            dictionarydevicestate.Add("pov3", newstate.GetPointOfView()[2]);
+            dictionarydevicestate.Add("pov4", newstate.GetPointOfView()[3]);
 
             return dictionarydevicestate;
         }

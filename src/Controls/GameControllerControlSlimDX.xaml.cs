@@ -90,7 +90,7 @@ namespace AC.Launcher.Controls
 
         public event ObjectEventHandler ObjectChanged;
 
-        public void UpdateState(JoystickState _newstate)
+        public void UpdateState(JoystickState newstate)
         {
             // An IndexOutOfRangeException from a state array shorter than a list ends the update
             // at that point, and the remaining controls keep their previous display.
@@ -102,21 +102,21 @@ namespace AC.Launcher.Controls
                 {
                     GameControllerButtonControl gcb = ListButtons[j];
                     if (gcb != null)
-                        gcb.Press(_newstate.GetButtons()[j] ? 0x80 : 0);
+                        gcb.Press(newstate.GetButtons()[j] ? 0x80 : 0);
                 }
 
                 // ShowObjects adds all eight axes whenever it adds any, so a non-empty list is
                 // indexed 0 to 7 here.
                 if (ListAxes.Count > 0)
                 {
-                    ListAxes[0].Move(_newstate.X);
-                    ListAxes[1].Move(_newstate.Y);
-                    ListAxes[2].Move(_newstate.Z);
-                    ListAxes[3].Move(_newstate.RotationX);
-                    ListAxes[4].Move(_newstate.RotationY);
-                    ListAxes[5].Move(_newstate.RotationZ);
-                    ListAxes[6].Move(_newstate.GetSliders()[0]);
-                    ListAxes[7].Move(_newstate.GetSliders()[1]);
+                    ListAxes[0].Move(newstate.X);
+                    ListAxes[1].Move(newstate.Y);
+                    ListAxes[2].Move(newstate.Z);
+                    ListAxes[3].Move(newstate.RotationX);
+                    ListAxes[4].Move(newstate.RotationY);
+                    ListAxes[5].Move(newstate.RotationZ);
+                    ListAxes[6].Move(newstate.GetSliders()[0]);
+                    ListAxes[7].Move(newstate.GetSliders()[1]);
                 }
 
                 // POVPanel holds exactly one child for each ListPOVs entry, so its count bounds
@@ -125,7 +125,7 @@ namespace AC.Launcher.Controls
                 {
                     GameControllerPOVControl gpc = ListPOVs[i];
                     if (gpc != null)
-                        gpc.Press(_newstate.GetPointOfViewControllers()[i]);
+                        gpc.Press(newstate.GetPointOfViewControllers()[i]);
                 }
             }
             catch (IndexOutOfRangeException)

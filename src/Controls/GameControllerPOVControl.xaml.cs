@@ -24,15 +24,15 @@ namespace AC.Launcher.Controls
             if (CurrentValue == newvalue)
                 return;
 
-            // gamepads[k] lights pov[k]; for example 9000 lights povE. A value not in the table
-            // gives t = -1, which leaves every border red.
-            int[] gamepads = {-1, 0, 4500, 9000, 13500, 18000, 22500, 27000, 31500 };
+            // angles[k] lights pov[k]; for example 9000 lights povE. A value not in the table
+            // gives lit = -1, which leaves every border red.
+            int[] angles = {-1, 0, 4500, 9000, 13500, 18000, 22500, 27000, 31500 };
             Border[] pov = {povC, povN, povNE, povE, povSE, povS, povSW, povW, povNW };
 
-            int t = System.Array.IndexOf(gamepads, newvalue);
+            int lit = System.Array.IndexOf(angles, newvalue);
 
-            for (int i=0; i<gamepads.Length; i++)
-                pov[i].Background = i==t? System.Windows.Media.Brushes.White : ACRedBrush;
+            for (int i=0; i<angles.Length; i++)
+                pov[i].Background = i==lit? System.Windows.Media.Brushes.White : ACRedBrush;
 
             if (CurrentValue != newvalue)
             {

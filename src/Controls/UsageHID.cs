@@ -1,5 +1,3 @@
-using Microsoft.DirectX.DirectInput;
-
 namespace AC.Launcher.Controls
 {
     /// <summary>
@@ -7,53 +5,29 @@ namespace AC.Launcher.Controls
     /// </summary>
     public enum UsageHID
     {
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.X
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.X</summary>
         x = 48,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Y
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Y</summary>
         y = 49,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Z
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Z</summary>
         z = 50,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Rudder
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Rudder</summary>
         rudder = 186,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Rx
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Rx</summary>
         rx = 51,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Ry
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Ry</summary>
         ry = 52,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Rz
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Rz</summary>
         rz = 53,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Slider
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Slider</summary>
         slider = 54,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Dial
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Dial</summary>
         dial = 55,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Wheel
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Wheel</summary>
         wheel = 56,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Throttle
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Throttle</summary>
         throttle = 187,
-        //
-        // Summary:
-        //     Microsoft.DirectX.DirectInput.UsageNumber.Hat
+        /// <summary>Microsoft.DirectX.DirectInput.UsageNumber.Hat</summary>
         pov = 57
     }
 }

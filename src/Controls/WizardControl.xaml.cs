@@ -83,7 +83,7 @@ namespace AC.Launcher.Controls
             return target;
         }
 
-        void ResetAssigment(string prefix)
+        void ResetAssignment(string prefix)
         {
             // Matches any key that contains the prefix, so "Gear" clears GearUp, GearDown and
             // every H gear, and "Pedal" clears all three pedals. ToList copies the matches first
@@ -126,12 +126,11 @@ namespace AC.Launcher.Controls
             HShifterControllerIndex = -1;
             // Each time the control is shown or hidden, hide Back and flash Continue longer (6
             // times, 1000 ms) than the usual 2 times, 500 ms.
-            DependencyPropertyChangedEventHandler handler = (sender, args) =>
-                                                            {
-                                                                TheBackButton(false);
-                                                                ContinueButton(true, repeat: 6, msec: 1000);
-                                                            };
-            IsVisibleChanged += handler;
+            IsVisibleChanged += (sender, args) =>
+                                {
+                                    TheBackButton(false);
+                                    ContinueButton(true, repeat: 6, msec: 1000);
+                                };
             // -65535 marks a pedal limit as not yet measured; UpdateAxisIndicators skips a pedal
             // whose minimum still holds it.
             MinThrottle = -65535;
@@ -248,32 +247,32 @@ namespace AC.Launcher.Controls
                 if (InvertSteering) angle = -angle;
                 FinalWheel.RotateTo((int)angle);
             }
-            double steerPct;
+            double pedalPct;
             if (Assignments.ContainsKey("PedalThrottle") && MinThrottle != -65535)
             {
                 axisValue = AxisValue(Assignments["PedalThrottle"]);
                 // Fraction of measured travel. With inversion the result is negated, so its sign
                 // depends on the pedal direction.
-                steerPct = (double)(axisValue - MinThrottle) / Math.Abs(MaxThrottle - MinThrottle);
-                if (InvertThrottle) steerPct = -steerPct;
-                PedalBars.SetThrottle(steerPct);
-                FinalPedals.SetThrottle(steerPct);
+                pedalPct = (double)(axisValue - MinThrottle) / Math.Abs(MaxThrottle - MinThrottle);
+                if (InvertThrottle) pedalPct = -pedalPct;
+                PedalBars.SetThrottle(pedalPct);
+                FinalPedals.SetThrottle(pedalPct);
             }
             if (Assignments.ContainsKey("PedalBrake") && MinBrake != -65535)
             {
                 axisValue = AxisValue(Assignments["PedalBrake"]);
-                steerPct = (double)(axisValue - MinBrake) / Math.Abs(MaxBrake - MinBrake);
-                if (InvertBrake) steerPct = -steerPct;
-                PedalBars.SetBrake(steerPct);
-                FinalPedals.SetBrake(steerPct);
+                pedalPct = (double)(axisValue - MinBrake) / Math.Abs(MaxBrake - MinBrake);
+                if (InvertBrake) pedalPct = -pedalPct;
+                PedalBars.SetBrake(pedalPct);
+                FinalPedals.SetBrake(pedalPct);
             }
             if (Assignments.ContainsKey("PedalClutch") && MinClutch != -65535)
             {
                 axisValue = AxisValue(Assignments["PedalClutch"]);
-                steerPct = (double)(axisValue - MinClutch) / Math.Abs(MaxClutch - MinClutch);
-                if (InvertClutch) steerPct = -steerPct;
-                PedalBars.SetClutch(steerPct);
-                FinalPedals.SetClutch(steerPct);
+                pedalPct = (double)(axisValue - MinClutch) / Math.Abs(MaxClutch - MinClutch);
+                if (InvertClutch) pedalPct = -pedalPct;
+                PedalBars.SetClutch(pedalPct);
+                FinalPedals.SetClutch(pedalPct);
             }
         }
 
@@ -578,7 +577,7 @@ namespace AC.Launcher.Controls
                     TheBackButton(true);
                     _backAction = () =>
                     {
-                        ResetAssigment("Pedal");
+                        ResetAssignment("Pedal");
                         Stage = WizardStage.PedalsThrottle;
                         Pedals.PressPedal(WizardPedal.None);
                         Pedals.PressPedal(WizardPedal.Accelerator);
@@ -596,7 +595,7 @@ namespace AC.Launcher.Controls
 
                     // Clears GearUp, GearDown and all H gears, so re-entering this stage starts
                     // the gears from scratch.
-                    ResetAssigment("Gear");
+                    ResetAssignment("Gear");
                     ContinueButton(false, repeat: 2, msec: 500);
                     TheBackButton(false);
 
@@ -620,7 +619,7 @@ namespace AC.Launcher.Controls
 
                 case WizardStage.GearsSequentialDown:
 
-                    ResetAssigment("GearDown");
+                    ResetAssignment("GearDown");
                     TheBackButton(true);
 
                     TheHShifter.Opacity = 0;
@@ -650,7 +649,7 @@ namespace AC.Launcher.Controls
 
                     TextHShifterActive.IsSelected = true;
                     FinalSequential.ShiftTo(1);
-                    ResetAssigment("Gear1");
+                    ResetAssignment("Gear1");
                     _backAction = BackInGears;
                     // Pressing the throttle here means there is no H shifter; jump straight to
                     // Completed.
@@ -689,7 +688,7 @@ namespace AC.Launcher.Controls
 
                     TextGear2.IsSelected = true;
                     TheHShifter.ShiftTo(2);
-                    ResetAssigment("Gear2");
+                    ResetAssignment("Gear2");
                     if (!ButtonPressed(e)) return;
                     if (HShifterValid(sender)) Assignments["Gear2"] = sender;
                     else return;
@@ -702,7 +701,7 @@ namespace AC.Launcher.Controls
 
                     TextGear3.IsSelected = true;
                     TheHShifter.ShiftTo(3);
-                    ResetAssigment("Gear3");
+                    ResetAssignment("Gear3");
                     if (!ButtonPressed(e)) return;
                     if (HShifterValid(sender)) Assignments["Gear3"] = sender;
                     else return;
@@ -715,7 +714,7 @@ namespace AC.Launcher.Controls
 
                     TextGear4.IsSelected = true;
                     TheHShifter.ShiftTo(4);
-                    ResetAssigment("Gear4");
+                    ResetAssignment("Gear4");
                     if (!ButtonPressed(e)) return;
                     if (HShifterValid(sender)) Assignments["Gear4"] = sender;
                     else return;
@@ -728,7 +727,7 @@ namespace AC.Launcher.Controls
 
                     TextGear5.IsSelected = true;
                     TheHShifter.ShiftTo(5);
-                    ResetAssigment("Gear5");
+                    ResetAssignment("Gear5");
                     if (!ButtonPressed(e)) return;
                     if (HShifterValid(sender)) Assignments["Gear5"] = sender;
                     else return;
@@ -741,10 +740,10 @@ namespace AC.Launcher.Controls
 
                     TextGear6.IsSelected = true;
                     TheHShifter.ShiftTo(6);
-                    ResetAssigment("Gear6");
+                    ResetAssignment("Gear6");
                     // GearR is cleared here as well so TextRedoGears only appears after a fresh
                     // reverse press.
-                    ResetAssigment("GearR");
+                    ResetAssignment("GearR");
                     TextRedoGears.Visibility = Visibility.Hidden;
                     ContinueButton(false, repeat: 2, msec: 500);
                     if (!ButtonPressed(e)) return;
@@ -759,8 +758,8 @@ namespace AC.Launcher.Controls
 
                     TextGear7.IsSelected = true;
                     TheHShifter.ShiftTo(7);
-                    ResetAssigment("Gear7");
-                    ResetAssigment("GearR");
+                    ResetAssignment("Gear7");
+                    ResetAssignment("GearR");
                     TextRedoGears.Visibility = Visibility.Hidden;
                     ContinueButton(false, repeat: 2, msec: 500);
                     // Pressing the throttle here means there is no seventh gear; go on to reverse.
@@ -901,8 +900,7 @@ namespace AC.Launcher.Controls
         {
             // The indexer throws when GearUp or GearDown is absent; here the sequential stages
             // come first.
-            var result = AreControlsSame(sender, Assignments["GearUp"]) || AreControlsSame(sender, Assignments["GearDown"]);
-            return result;
+            return AreControlsSame(sender, Assignments["GearUp"]) || AreControlsSame(sender, Assignments["GearDown"]);
         }
 
         private bool IsInHShifter(ControllerObjectControl sender)
@@ -943,8 +941,7 @@ namespace AC.Launcher.Controls
             // Two nulls count as the same control.
             if (a == null && b == null) return true;
             if (a == null || b == null) return false;
-            var same = a.ParentDeviceIndex == b.ParentDeviceIndex && a.Index == b.Index && a.ControlType == b.ControlType;
-            return same;
+            return a.ParentDeviceIndex == b.ParentDeviceIndex && a.Index == b.Index && a.ControlType == b.ControlType;
         }
 
         private void SaveButtonMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using AC.Launcher.Utility;
 
 namespace AC.Launcher.Controls {
     /// <summary>
