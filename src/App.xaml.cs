@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using AC.Launcher.Utility;
@@ -64,10 +63,8 @@ namespace AC.Launcher
             e.Handled = false;
         }
 
-        private int _ec;
-        public int ExitCode { get => _ec; set => _ec = value; }
-        private bool _tp;
-        public bool TechPreview { get => _tp; set => _tp = value; }
+        public int ExitCode { get; set; }
+        public bool TechPreview { get; set; }
         protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
         {
             if (MainProcess)
@@ -90,8 +87,7 @@ namespace AC.Launcher
             base.OnSessionEnding(e);
         }
 
-        static int _rendererPid = 0;
-        public static int RendererPID { get => _rendererPid; set => _rendererPid = value; }
+        public static int RendererPID { get; set; }
         static void OnSteamTimerTick(object s,EventArgs tickargs) {
             if (!_tick)
             {
@@ -102,8 +98,7 @@ namespace AC.Launcher
         }
         private static bool _tick = false;
             
-        private string _processType;
-        public string ProcessType { get => _processType; set => _processType = value; }
+        public string ProcessType { get; set; }
         protected override void OnExit(ExitEventArgs e)
         {
             foreach (Window window in Windows)
@@ -223,24 +218,23 @@ namespace AC.Launcher
         private bool GpuMismatch(string gputocheck) {
             try
             {
-                var aType = string.Empty;
-                var bType = string.Empty;
+                var displayDevice = string.Empty;
+                var pnpDeviceId = string.Empty;
 
                 var scope = new ManagementScope("\\\\.\\ROOT\\cimv2");
                 var query = new ObjectQuery("SELECT * FROM Win32_DisplayConfiguration");
                 var searcher = new ManagementObjectSearcher(scope, query);
                 foreach (var managementObject in searcher.Get()) {
-                    aType = managementObject["DeviceName"].ToString();
+                    displayDevice = managementObject["DeviceName"].ToString();
                 }
 
-                searcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController WHERE Name='" + aType.Replace("\\", "\\\\").Replace("'", "\\'") + "'");
+                searcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController WHERE Name='" + displayDevice.Replace("\\", "\\\\").Replace("'", "\\'") + "'");
                 foreach (var managementObject in searcher.Get())
                 {
-                    bType = managementObject["PNPDeviceID"].ToString();
-                    Trace.WriteLine(managementObject["Description"] + " --> " + bType);
+                    pnpDeviceId = managementObject["PNPDeviceID"].ToString();
+                    Trace.WriteLine(managementObject["Description"] + " --> " + pnpDeviceId);
                 }
-                string gpu = "";
-                gpu = "0x" + bType.Split('\\')[1].Split('&')[1].Replace("DEV_", "").ToLowerInvariant();
+                string gpu = "0x" + pnpDeviceId.Split('\\')[1].Split('&')[1].Replace("DEV_", "").ToLowerInvariant();
                 return (gpu != gputocheck);
             }
             catch {

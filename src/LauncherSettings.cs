@@ -1,5 +1,3 @@
-using System.Configuration;
-
 namespace AC.Launcher
 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "10.0.0.0")]

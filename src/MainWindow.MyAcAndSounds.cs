@@ -9,8 +9,7 @@ using AC.Launcher.Utility;
 namespace AC.Launcher
 {
 	/// <summary>
-	/// What the window takes from its other version: the "My AC" splash button and the theme's UI
-	/// sounds (ac://setvolume, ac://playsound).
+	/// The "My AC" splash button and the theme's UI sounds (ac://setvolume, ac://playsound).
 	/// </summary>
 	public partial class MainWindow
 	{
@@ -26,19 +25,16 @@ namespace AC.Launcher
 		{
 
 			// Get volume
-			var t = new IniFile(AppIniFile.Get("audio"));
-			var vls = t.IniReadValue("LEVELS", "UISOUNDS");
-			var val = 0.5;
+			var audioIni = new IniFile(AppIniFile.Get("audio"));
+			var volumeText = audioIni.IniReadValue("LEVELS", "UISOUNDS");
+			var volume = 0.5;
 
-			var s = double.TryParse(vls, out val);
-
-
-			if (!s)
+			if (!double.TryParse(volumeText, out volume))
 			{
-				val = 0.5;
+				volume = 0.5;
 			}
 
-			return val;
+			return volume;
 		}
 
 		private void MyAcLoaded()
@@ -54,11 +50,10 @@ namespace AC.Launcher
 
 		private void Playsound(string sound)
 		{
-			var sp = AppFolder.DefaultThemesDir + @"default\audio\" + sound + ".wav";
-			if (File.Exists(sp))
+			var soundPath = AppFolder.DefaultThemesDir + @"default\audio\" + sound + ".wav";
+			if (File.Exists(soundPath))
 			{
-				var u = new Uri(sp, UriKind.Absolute);
-				Soundplayer.Open(u);
+				Soundplayer.Open(new Uri(soundPath, UriKind.Absolute));
 				Soundplayer.Play();
 			}
 		}

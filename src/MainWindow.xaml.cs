@@ -1,4 +1,3 @@
-using Microsoft.VisualBasic.FileIO;
 using Microsoft.Win32;
 using Steamworks;
 using System;
@@ -495,10 +494,9 @@ namespace AC.Launcher {
                 {
                     if (e.Parameters != null)
                     {
-                        if ((object)e.Parameters["sound"] != null)
+                        if (e.Parameters["sound"] != null)
                         {
-                            var sound = e.Parameters["sound"];
-                            Playsound(sound);
+                            Playsound(e.Parameters["sound"]);
                         }
                     }
                 }
@@ -673,8 +671,7 @@ namespace AC.Launcher {
                 }
                 if (e.FunctionName == "print")
                 {
-                    var html = e.Parameters["html"];
-                    PrintHtml(html);
+                    PrintHtml(e.Parameters["html"]);
                 }
                 if (e.FunctionName == "cleanup")
                 {
@@ -883,13 +880,11 @@ namespace AC.Launcher {
             // argument that contains a comma therefore splits into two. Example:
             // ("ACControlsEvent", ["Visible", "true"]) gives if(typeof $ != 'undefined')
             // $(document).trigger("ACControlsEvent", ["Visible","true"]);
-            var r = String.Join(",", arguments);
+            var joined = String.Join(",", arguments);
             if (arguments.Length > 0)
-                r = "\"" + r.Replace(",", "\",\"") + "\"";
+                joined = "\"" + joined.Replace(",", "\",\"") + "\"";
 
-            var ctrlcode =
-                "if(typeof $ != 'undefined') $(document).trigger(\"" + eventname + "\", [" + r + "]);";
-            return ctrlcode; 
+            return "if(typeof $ != 'undefined') $(document).trigger(\"" + eventname + "\", [" + joined + "]);";
         }
 
         /// <summary>
@@ -918,18 +913,17 @@ namespace AC.Launcher {
                 var processes = Process.GetProcesses();
                 // && binds tighter than ||, so the sim process must also have the main window
                 // title "Assetto Corsa", while the showroom is matched by process name alone.
-                var p = processes.Where(d => d.ProcessName.ToLower() == exe.Replace(".exe", "") && d.MainWindowTitle == "Assetto Corsa" || d.ProcessName.ToLower() == "acshowroom").ToArray();
-                var f = AppFolder.AppPath + "\\" + exe;
-                bool jsaval = p.Any(d => d.ProcessName.ToLower() == exe.Replace(".exe", ""));
-                bool jsrval = p.Any(d => d.ProcessName.ToLower() == "acshowroom");
+                var running = processes.Where(d => d.ProcessName.ToLower() == exe.Replace(".exe", "") && d.MainWindowTitle == "Assetto Corsa" || d.ProcessName.ToLower() == "acshowroom").ToArray();
+                bool simRunning = running.Any(d => d.ProcessName.ToLower() == exe.Replace(".exe", ""));
+                bool showroomRunning = running.Any(d => d.ProcessName.ToLower() == "acshowroom");
                 // Events fire only on a change of state; the new state is stored after both
                 // comparisons below.
-                if (_acActive != jsaval)
+                if (_acActive != simRunning)
                 {
-                    ExecuteJS(jsaval ? GetJSEvent("ACRunningEvent") : GetJSEvent("ACStoppedEvent"), "ACEvent");
-                    Trace.WriteLine(DateTime.Now + (jsaval ? " >> acs.exe active" : " >> acs.exe stopped"));
+                    ExecuteJS(simRunning ? GetJSEvent("ACRunningEvent") : GetJSEvent("ACStoppedEvent"), "ACEvent");
+                    Trace.WriteLine(DateTime.Now + (simRunning ? " >> acs.exe active" : " >> acs.exe stopped"));
                     Trace.WriteLine(SystemParameters.PrimaryScreenWidth + " / VSW: " + SystemParameters.VirtualScreenWidth + " / W: " + Width);
-                    if (!jsaval)
+                    if (!simRunning)
                     {
                         // For the next 5 s the resize and state handlers ignore changes the game
                         // causes while it releases the screen. The timer keeps ticking every 5 s
@@ -983,25 +977,25 @@ namespace AC.Launcher {
                                 // waits up to 1 s on the UI thread, because this runs in a
                                 // DispatcherTimer tick. A failure on the first pipe skips the
                                 // second.
-                                var p2 = new NamedPipeClientStream("ACLauncher.renderer");
-                                var bw2 = new BinaryWriter(p2);
-                                p2.Connect(1000);
-                                bw2.Write("ACactive");
-                                bw2.Flush();
-                                bw2.Close();
-                                p2.Close();
+                                var pipe = new NamedPipeClientStream("ACLauncher.renderer");
+                                var writer = new BinaryWriter(pipe);
+                                pipe.Connect(1000);
+                                writer.Write("ACactive");
+                                writer.Flush();
+                                writer.Close();
+                                pipe.Close();
 
-                                p2 = new NamedPipeClientStream("ACLauncher.gpu-process");
-                                bw2 = new BinaryWriter(p2);
-                                p2.Connect(1000);
-                                bw2.Write("ACactive");
-                                bw2.Flush();
-                                bw2.Close();
-                                p2.Close();
+                                pipe = new NamedPipeClientStream("ACLauncher.gpu-process");
+                                writer = new BinaryWriter(pipe);
+                                pipe.Connect(1000);
+                                writer.Write("ACactive");
+                                writer.Flush();
+                                writer.Close();
+                                pipe.Close();
                             }
                             catch (Exception ex)
                             {
-                                System.Diagnostics.Trace.WriteLine("Could not connect named pipe.");
+                                Trace.WriteLine("Could not connect named pipe.");
                             }
                         }
                         if (App.SteamInit && App.SteamTimer != null)
@@ -1010,24 +1004,24 @@ namespace AC.Launcher {
                         }
                     }
                 }
-                if (_acShowroom != jsrval)
+                if (_acShowroom != showroomRunning)
                 {
-                    ExecuteJS(jsrval ? GetJSEvent("ACShowroomStart") : GetJSEvent("ACShowroomExit"), "ACEvent");
-                    Trace.WriteLine(jsrval ? " >> acShowroom.exe active" : " >> acShowroom.exe stopped");
+                    ExecuteJS(showroomRunning ? GetJSEvent("ACShowroomStart") : GetJSEvent("ACShowroomExit"), "ACEvent");
+                    Trace.WriteLine(showroomRunning ? " >> acShowroom.exe active" : " >> acShowroom.exe stopped");
                 }
-                _acShowroom = jsrval;
-                _acActive = jsaval;
+                _acShowroom = showroomRunning;
+                _acActive = simRunning;
                 _acticks++;
                 // Every 6th tick (6 x 2 s = 12 s), the soft-stop events are repeated for whatever
                 // is not running, even without a state change.
                 if (_acticks == 6)
                 {
-                    if (!jsaval)
+                    if (!simRunning)
                     {
                         ExecuteJS(GetJSEvent("ACSoftStoppedEvent"), "ACEvent");
                         
                     }
-                    if (!jsrval)
+                    if (!showroomRunning)
                         ExecuteJS(GetJSEvent("ACShowroomSoftStopped"), "ACEvent");
                     _acticks = 0;
                 }
@@ -1213,9 +1207,9 @@ namespace AC.Launcher {
 
                     try
                     {
-                        var key2 = KeyInterop.KeyFromVirtualKey((int) e.KeyCode);
+                        var key = KeyInterop.KeyFromVirtualKey((int) e.KeyCode);
                         var args = new System.Windows.Input.KeyEventArgs(Keyboard.PrimaryDevice,
-                            PresentationSource.FromVisual(this), 0, key2);
+                            PresentationSource.FromVisual(this), 0, key);
                         OnKeyDown(args);
                     }
                     catch (Exception)
@@ -1265,8 +1259,8 @@ namespace AC.Launcher {
                 if (_browserControl != null)
                 {
                     _browserControl.Refresh();
-                    var key2 = KeyInterop.KeyFromVirtualKey((int)e.KeyCode);
-                    var args = new System.Windows.Input.KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), 0, key2);
+                    var key = KeyInterop.KeyFromVirtualKey((int)e.KeyCode);
+                    var args = new System.Windows.Input.KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), 0, key);
                     if (Keyboard.Modifiers == ModifierKeys.Alt && e.KeyCode == System.Windows.Forms.Keys.F4)
                     {
                         e.Handled = true;
@@ -1314,10 +1308,10 @@ namespace AC.Launcher {
         {
             if (Browser != null)
             {
-                foreach (var d in System.Windows.Forms.Screen.AllScreens)
+                foreach (var display in System.Windows.Forms.Screen.AllScreens)
                 {
-                    Trace.WriteLine(d.DeviceName + " " + d.Bounds.X + " / " +
-                                    d.WorkingArea.Width);
+                    Trace.WriteLine(display.DeviceName + " " + display.Bounds.X + " / " +
+                                    display.WorkingArea.Width);
                 }
 
                 // 0 means no limit. Any other value below 1280 is raised to 1280. Example: 1024
@@ -1342,62 +1336,62 @@ namespace AC.Launcher {
                     m11 = source.CompositionTarget.TransformToDevice.M11;
                     m22 = source.CompositionTarget.TransformToDevice.M22;
                 }
-                var ww = m11*targetWidth;
-                var hh = m22*targetHeight;
+                var browserWidth = m11*targetWidth;
+                var browserHeight = m22*targetHeight;
                 if (WindowState == WindowState.Maximized)
                 {
                     // A zero target height skips the screen-size substitution, so
                     // SetBrowserSize(0, 0) shrinks the browser even when maximized.
                     if (targetHeight != 0)
                     {
-                        ww = screen.Bounds.Width;
-                        hh = screen.Bounds.Height;
+                        browserWidth = screen.Bounds.Width;
+                        browserHeight = screen.Bounds.Height;
                     }
                 }
 
-                var wl = App.LimitWidth == 0 ? screen.Bounds.Width : App.LimitWidth;
+                var widthLimit = App.LimitWidth == 0 ? screen.Bounds.Width : App.LimitWidth;
 
                 if (limitoverride)
                 {
                     Trace.WriteLine("Width override: " + limitoverride);
-                    wl = screen.Bounds.Width;
+                    widthLimit = screen.Bounds.Width;
                 }
 
-                Trace.WriteLine("Width limited: " + wl);
+                Trace.WriteLine("Width limited: " + widthLimit);
 
                 Trace.WriteLine("Current screen: " + screen.Bounds.Width + " x " + screen.Bounds.Height);
-                var hwl = m11*wl;
-                var hhl = m22*screen.Bounds.Height;
+                var maxWidth = m11*widthLimit;
+                var maxHeight = m22*screen.Bounds.Height;
                 if (WindowState == WindowState.Maximized)
                 {
                     // The width cap is M11 times the limit. Example: LIMITWIDTH 1600 at M11 = 1 on
                     // a 1920 px screen gives a 1600 px wide browser.
-                    if (ww > hwl)
-                        ww = hwl;
-                    if (hh > hhl)
-                        hh = hhl;
+                    if (browserWidth > maxWidth)
+                        browserWidth = maxWidth;
+                    if (browserHeight > maxHeight)
+                        browserHeight = maxHeight;
                 }
-                if (App.LimitWidth > 0 && ww > hwl) //used width is limited the browser view is too wide.
+                if (App.LimitWidth > 0 && browserWidth > maxWidth) //used width is limited the browser view is too wide.
                 {
-                    ww = hwl;
+                    browserWidth = maxWidth;
                 }
-                _browserControl.Width = (int) Math.Round(ww);
-                _browserControl.Height = (int) Math.Round(hh);
+                _browserControl.Width = (int) Math.Round(browserWidth);
+                _browserControl.Height = (int) Math.Round(browserHeight);
 
                 if (setcontainer)
                 {
-                    var r = new RECT();
-                    NativeMethods.GetWindowRect(new HandleRef(Browser.GetHost(), hwnd), out r);
-                    Trace.WriteLine("GetWindowRect: " + (r.Right - r.Left) + " x " + (r.Bottom - r.Top) + " -- " + r.Top +
-                                    "," + r.Right + "," + r.Bottom + "," + r.Left);
+                    var rect = new RECT();
+                    NativeMethods.GetWindowRect(new HandleRef(Browser.GetHost(), hwnd), out rect);
+                    Trace.WriteLine("GetWindowRect: " + (rect.Right - rect.Left) + " x " + (rect.Bottom - rect.Top) + " -- " + rect.Top +
+                                    "," + rect.Right + "," + rect.Bottom + "," + rect.Left);
 
                     // NoMove and NoZOrder make this a size-only change, so the position and the
                     // insert-after handle have no effect.
-                    NativeMethods.SetWindowPos(hwnd, BrowserHost.Handle, 0, 0, (int) Math.Round(ww), (int) Math.Round(hh),
+                    NativeMethods.SetWindowPos(hwnd, BrowserHost.Handle, 0, 0, (int) Math.Round(browserWidth), (int) Math.Round(browserHeight),
                         SetWindowPosFlags.NoMove | SetWindowPosFlags.NoRedraw | SetWindowPosFlags.NoZOrder);
 
                     Trace.WriteLine("Window " + Width + "/" + m11*Width + " x " + Height + "/" + m22*Height + " (" + m11.ToString() + "/" + m22.ToString()+")");
-                    Trace.WriteLine("Resize " + targetWidth + "/" + (int) Math.Round(ww) + " x " + targetHeight + "/" + (int) Math.Round(hh) + " (" + m11.ToString() + "/" + m22.ToString() + ")");
+                    Trace.WriteLine("Resize " + targetWidth + "/" + (int) Math.Round(browserWidth) + " x " + targetHeight + "/" + (int) Math.Round(browserHeight) + " (" + m11.ToString() + "/" + m22.ToString() + ")");
                     
                 }
             }
@@ -1453,8 +1447,7 @@ namespace AC.Launcher {
 
         private void BtnMainAcMouseDown(object sender, MouseButtonEventArgs e)
         {
-            var o = (FrameworkElement) sender;
-            var tag = o.Tag.ToString();
+            var tag = ((FrameworkElement) sender).Tag.ToString();
 
             _displayhandler = MainLoaded;
             if (!CurrentUrl.Contains(_currentTheme.ID + "/index.html"))
@@ -1559,12 +1552,12 @@ namespace AC.Launcher {
             // with one. The default theme is added first, so it is _themes[0] whenever it exists.
             if (File.Exists(AppFolder.DefaultThemesDir + "default\\index.html"))
             {
-                var fi = AppFolder.DefaultThemesDir + "default\\theme.ini";
-                bool ldl = false, dbg = false;
-                if (File.Exists(fi))
+                var themeIni = AppFolder.DefaultThemesDir + "default\\theme.ini";
+                bool loadDefault = false, debug = false;
+                if (File.Exists(themeIni))
                 {
-                    ldl = new IniFile(fi).IniAssertValue("theme", "loaddefault", "true");
-                    dbg = new IniFile(fi).IniAssertValue("theme", "debug", "true");
+                    loadDefault = new IniFile(themeIni).IniAssertValue("theme", "loaddefault", "true");
+                    debug = new IniFile(themeIni).IniAssertValue("theme", "debug", "true");
                 }
                 _themes.Add(new Theme
                 {
@@ -1572,20 +1565,20 @@ namespace AC.Launcher {
                     Name = "Assetto Corsa",
                     Path = AppFolder.DefaultThemesDir + "default\\index.html",
                     Description = "Default AC Theme",
-                    LoadDefaultLibs = ldl,
-                    Debug = dbg,
-                    Scripts = new IniFile(fi).IniReadValue("THEME", "scripts").Split(',')
+                    LoadDefaultLibs = loadDefault,
+                    Debug = debug,
+                    Scripts = new IniFile(themeIni).IniReadValue("THEME", "scripts").Split(',')
                 });
             }
 
             Trace.WriteLine("Themes found:");
             foreach (var d in dirs)
             {
-                var t = d + "\\theme.ini";
+                var themeIni = d + "\\theme.ini";
 
-                var f = d.Replace(AppFolder.DefaultThemesDir, "");
-                var ini = new IniFile(t);
-                if (File.Exists(t))
+                var folderName = d.Replace(AppFolder.DefaultThemesDir, "");
+                var ini = new IniFile(themeIni);
+                if (File.Exists(themeIni))
                     Trace.WriteLine("\t" + ini.IniReadValue("theme", "name") + " v." +
                                     ini.IniReadValue("theme", "version")
                                     + " " + (ini.IniReadValue("theme", "loaddefault") == "true" ? " *" : ""));
@@ -1594,7 +1587,7 @@ namespace AC.Launcher {
                 // pass, since the ini now exists.
                 if (!File.Exists(ini.Path) && File.Exists(d + "\\index.html"))
                 {
-                    ini.IniWriteValue("theme", "name", char.ToUpper(f[0]) + f.Substring(1));
+                    ini.IniWriteValue("theme", "name", char.ToUpper(folderName[0]) + folderName.Substring(1));
                     ini.IniWriteValue("theme", "description", "");
                     ini.IniWriteValue("theme", "tags", "");
                     ini.IniWriteValue("theme", "version", "");
@@ -1802,15 +1795,15 @@ namespace AC.Launcher {
                 string loadfrom = AppFolder.DefaultThemesDir + ".base\\" + basename;
                 if (File.Exists(loadfrom))
                 {
-                   string script2 = File.ReadAllText(loadfrom, Encoding.UTF8);
-                   Trace.WriteLine("Loading script " + loadfrom + " ("+script2.Length+")");
-                    if (script2.Length == 0)
+                   string text = File.ReadAllText(loadfrom, Encoding.UTF8);
+                   Trace.WriteLine("Loading script " + loadfrom + " ("+text.Length+")");
+                    if (text.Length == 0)
                     {
                         Trace.WriteLine(" Loading script from resource.");
-                        script2 = JS.ResourceManager.GetString(script);
+                        text = JS.ResourceManager.GetString(script);
                     }
                     
-                    return script2;
+                    return text;
                 }
             }
             Trace.WriteLine("Loading script " + basename + " complete.");
@@ -1861,7 +1854,7 @@ namespace AC.Launcher {
                 RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
                 Trace.WriteLine("WPF in software mode");
             }
-            catch (Exception e1)
+            catch (Exception)
             {
                 Trace.WriteLine("Could not set rendering to software mode");
             }
@@ -1870,18 +1863,18 @@ namespace AC.Launcher {
             // lifetime.
             overlaycall = Callback<GameOverlayActivated_t>.Create(OnGameOverlayActivated);
 
-            var vpath = AppFolder.AppPath + "changelog.txt";
-            if (File.Exists(vpath))
+            var changelogPath = AppFolder.AppPath + "changelog.txt";
+            if (File.Exists(changelogPath))
             {
-                using (var sr = new StreamReader(vpath))
+                using (var sr = new StreamReader(changelogPath))
                 {
-                    var vnum = sr.ReadLine();
+                    var firstLine = sr.ReadLine();
                     // The first line of changelog.txt is shown as the version only if it contains
                     // a dot.
-                    if (!string.IsNullOrWhiteSpace(vnum) && vnum.Contains("."))
+                    if (!string.IsNullOrWhiteSpace(firstLine) && firstLine.Contains("."))
                     {
                         VersionNumber.Visibility = Visibility.Visible;
-                        VersionNumber.Text += vnum;
+                        VersionNumber.Text += firstLine;
                     }
                 } 
             }
@@ -1894,18 +1887,18 @@ namespace AC.Launcher {
 
             steamanim = TryFindResource("TopGridSteam") as Storyboard;
 
-            var cargs = Environment.GetCommandLineArgs();
+            var commandLineArgs = Environment.GetCommandLineArgs();
            //Parameters check
-          if (cargs.Length > 1)
+          if (commandLineArgs.Length > 1)
           {
               // The flags must match exactly, case included, since Array.IndexOf compares whole
               // strings.
-              if (!(Array.IndexOf(cargs, "/dev") == -1))
+              if (Array.IndexOf(commandLineArgs, "/dev") != -1)
               {
                 devMode = true;
                 Trace.WriteLine(">>> Dev mode enabled");
               }
-              if (!(Array.IndexOf(cargs, "/trans") == -1))
+              if (Array.IndexOf(commandLineArgs, "/trans") != -1)
               {
                 transMode = true;
                 Trace.WriteLine(">>> Translator mode enabled");
@@ -2000,22 +1993,22 @@ namespace AC.Launcher {
                 else
                 {
                     Trace.Write(" *\n");
-                    var diop = Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() =>
+                    var loadEndOperation = Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() =>
                     {
                         Trace.WriteLine("Dispatcher invoked: " + Browser.GetMainFrame().Url);
                         BrowserLoadEnded(args.Value);
                     }));
                     // If the queued load-end work is aborted, it is queued once more so the theme
                     // setup still runs.
-                    diop.Aborted += ((ob, argsb) =>
+                    loadEndOperation.Aborted += ((ob, argsb) =>
                     {
                         Trace.WriteLine("Dispatcher operation aborted!");
-                        diop.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() =>
+                        loadEndOperation.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() =>
                         {
                             BrowserLoadEnded(args.Value);
                         }));
                     });
-                    diop.Completed += ((ob, argsb) => Trace.WriteLine("Dispatcher operation completed.")); 
+                    loadEndOperation.Completed += ((ob, argsb) => Trace.WriteLine("Dispatcher operation completed.")); 
                 }
             });
             
@@ -2050,7 +2043,6 @@ namespace AC.Launcher {
 
         private void BrowserLoadEnded(string url)
         {
-            var u = url;
             Trace.WriteLine("Loading theme URL: " + Browser.GetMainFrame().Url.ToLowerInvariant().Contains(_currentTheme.URL.ToLowerInvariant()));
             var cu = Browser.GetMainFrame().Url.ToLowerInvariant();
             if (!cu.Contains("file://") || !cu.Contains("index.html")) return;
@@ -2156,11 +2148,10 @@ namespace AC.Launcher {
 
         private void SelectLanguage(object sender, MouseButtonEventArgs e)
         {
-            var o = (FrameworkElement)sender;
-            var l18n = o.Tag.ToString();
-            this.l18n.Refresh(l18n);
-            ExecuteJS("$.setLanguage('" + l18n + "'); console.log('test "+l18n+"' );", "ac.js");
-            _launcherIni.IniWriteValue("WINDOW", "LANGUAGE", l18n);
+            var language = ((FrameworkElement)sender).Tag.ToString();
+            l18n.Refresh(language);
+            ExecuteJS("$.setLanguage('" + language + "'); console.log('test "+language+"' );", "ac.js");
+            _launcherIni.IniWriteValue("WINDOW", "LANGUAGE", language);
             Languages.Visibility = Visibility.Hidden;
             JalvizoOptions.Visibility = Visibility.Visible;
             JalvizoOptions.IsEnabled = true;

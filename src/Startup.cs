@@ -71,11 +71,11 @@ namespace AC.Launcher
         {
             IniFile ini = new IniFile(AppFolder.UserConfigDir + @"\launcher.ini");
 
-            string CreateFullMiniDump = ini.IniReadValue("PROCESS", "FullReport");
-            CreateMiniDump(CreateFullMiniDump == "1");
+            string fullReport = ini.IniReadValue("PROCESS", "FullReport");
+            CreateMiniDump(fullReport == "1");
             // Only a missing or empty FullReport writes "0", which makes the key visible in the
             // ini. Only "1" gives the complete dump; any other value gives the smaller one.
-            if (CreateFullMiniDump == "") ini.IniWriteValue("PROCESS", "FullReport", "0");
+            if (fullReport == "") ini.IniWriteValue("PROCESS", "FullReport", "0");
 
 
             // Fixed en-US so the exception text and numbers in the log read the same whatever the
@@ -95,12 +95,12 @@ namespace AC.Launcher
             Trace.WriteLine("InnerException:" +exception.InnerException);
             
             // memory usage process
-            string ProcessName = Process.GetCurrentProcess().ProcessName;
-            var ramCounter = new PerformanceCounter("Process", "Working Set - Private", ProcessName);
+            string processName = Process.GetCurrentProcess().ProcessName;
+            var ramCounter = new PerformanceCounter("Process", "Working Set - Private", processName);
             // The counter values are in bytes and integer division truncates. For example,
             // 524288000 bytes logs as "512000 Kb".
             Trace.WriteLine(ramCounter.RawValue / 1024 + " Kb");
-            ramCounter = new PerformanceCounter("Process", "Virtual Bytes", ProcessName);
+            ramCounter = new PerformanceCounter("Process", "Virtual Bytes", processName);
             Trace.WriteLine(ramCounter.RawValue / 1024 + " Kb");
 
 
@@ -180,16 +180,12 @@ namespace AC.Launcher
             Trace.WriteLine("Loading " + assemblyPath);
             // LoadFrom lets that assembly's own dependencies be probed from the support folder
             // too.
-            Assembly tmpAssembly = Assembly.LoadFrom(assemblyPath);
-
-            return tmpAssembly;
+            return Assembly.LoadFrom(assemblyPath);
         }
 
         // request authorisation to submit a bug report
         private static void RequestAuth()
         {
-            string exceptionFile = AppFolder.UserLogsDir + @"launcher_crash" + ".dmp";
-
             DirectoryInfo d = new DirectoryInfo(AppFolder.UserLogsDir);
 
             MessageBoxResult result = MessageBox.Show(
@@ -262,7 +258,10 @@ namespace AC.Launcher
                 {
                     // The raw handle stays valid for the call because the FileStream is still open
                     // inside the using block.
-                    MiniDumpWriteDump(p.Handle, p.Id, fs.SafeFileHandle.DangerousGetHandle(), complete ? 6693 : 4384, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                    MiniDumpWriteDump(p.Handle, p.Id, fs.SafeFileHandle.DangerousGetHandle(), complete
+                        ? MiniDumpType.MiniDumpWithDataSegs | MiniDumpType.MiniDumpWithHandleData | MiniDumpType.MiniDumpWithUnloadedModules
+                          | MiniDumpType.MiniDumpWithPrivateReadWriteMemory | MiniDumpType.MiniDumpWithFullMemoryInfo | MiniDumpType.MiniDumpWithThreadInfo
+                        : MiniDumpType.MiniDumpWithUnloadedModules | MiniDumpType.MiniDumpWithProcessThreadData | MiniDumpType.MiniDumpWithThreadInfo, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 }
                 fs.Close();
             }
@@ -413,21 +412,21 @@ namespace AC.Launcher
                 }
             }
 
-            // The name is inverted: true means the GPU is turned off via --disable-gpu. The trace
-            // below therefore prints its negation as "Hardware acceleration".
-            bool useWPFAcceleration = (Array.IndexOf(args, "--disable-gpu") != -1);
+            // True when the GPU is turned off via --disable-gpu; the trace below prints its negation
+            // as "Hardware acceleration".
+            bool softwareMode = (Array.IndexOf(args, "--disable-gpu") != -1);
             if (File.Exists(AppFolder.UserConfigDir + @"\launcher.ini"))
             {
                 IniFile ini = new IniFile(AppFolder.UserConfigDir + @"\launcher.ini");
 
-                if (useWPFAcceleration)
+                if (softwareMode)
                     ini.IniWriteValue("WINDOW", "GPUACCEL", "1");
                 else
                 {
                     string gpuaccel = ini.IniReadValue("WINDOW", "GPUACCEL");
                     // GPUACCEL "0" appends --disable-gpu to the arguments handed on to App.
-                    useWPFAcceleration = (gpuaccel == "0");
-                    if (useWPFAcceleration)
+                    softwareMode = (gpuaccel == "0");
+                    if (softwareMode)
                     {
                         Array.Resize(ref args, args.Length + 1);
                         args[args.Length - 1] = "--disable-gpu";
@@ -449,7 +448,7 @@ namespace AC.Launcher
             }
             else
             {
-                useWPFAcceleration = true;
+                softwareMode = true;
             }
 
             // args includes any switches appended above. Any arguments tie this process's lifetime
@@ -524,11 +523,11 @@ namespace AC.Launcher
             // process exit code.
             if (app.ExitCode != -1) return app.ExitCode;
 
-            Trace.WriteLine("Hardware acceleration: " + !useWPFAcceleration);
+            Trace.WriteLine("Hardware acceleration: " + !softwareMode);
 
             if (processType == "")
             {
-                MainWindow window = new MainWindow(useWPFAcceleration);
+                MainWindow window = new MainWindow(softwareMode);
                 app.MainWindow = window;
 
                 try
@@ -636,7 +635,7 @@ namespace AC.Launcher
             }
             else
             {
-                Process parameters = new Process
+                Process moveUgc = new Process
                 {
                     StartInfo =
                         {
@@ -652,10 +651,9 @@ namespace AC.Launcher
                         }
                 };
 
-                parameters.Start();
-                parameters.WaitForExit();
-                parameters.Close();
-                parameters = null;
+                moveUgc.Start();
+                moveUgc.WaitForExit();
+                moveUgc.Close();
 
                 Trace.WriteLine("\nCompleted Steamworks sync");
             }

@@ -43,9 +43,7 @@ namespace AC.Launcher
         {
             get
             {
-                var relativepath = _path.Replace(@"\", "/");
-                var fullurl = new System.Uri(relativepath).AbsoluteUri;
-                return fullurl;
+                return new System.Uri(_path.Replace(@"\", "/")).AbsoluteUri;
             }
         }
 

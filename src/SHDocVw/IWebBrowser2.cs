@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Runtime;
 using System.Runtime.InteropServices;
 
 namespace SHDocVw
